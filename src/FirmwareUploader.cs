@@ -505,9 +505,8 @@ sealed class FirmwareUploader
             for (gi = 0; gi < filecounter; gi++)
             {
                 outname = ConvertToBinary(filelist[gi]);
-                // Error results are short markers and a valid path is longer, so a length under 2
-                // marks failure; the markers themselves are longer and slip through this test.
-                if (outname.Length < 2)
+                // Error results are the markers error0 and error1; anything else is the binary's path.
+                if (outname == @"error0" || outname == @"error1")
                 {
                     if (IsStopRequested())
                     {
@@ -592,7 +591,7 @@ sealed class FirmwareUploader
                 else
                 {
                     filename = ConvertToBinary(filelist[gi]);
-                    if (filename.Length < 2)
+                    if (filename == @"error0" || filename == @"error1")
                     {
                         if (IsStopRequested())
                         {
@@ -644,7 +643,8 @@ sealed class FirmwareUploader
                     if (_spPort.IsOpen())
                     {
                         _spPort.Close();
-                        _spPort.Release();
+                        _spPort.Dispose();
+                        _spPort = null;
                     }
                     else
                     {

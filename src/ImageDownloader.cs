@@ -129,16 +129,16 @@ internal sealed class ImageDownloader
                     switch (percentNum % 4)
                     {
                         case 0:
-                            strMsg = BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_UPLOAD;
+                            strMsg = Resources2.UPDATE_MSG_STATUS_UPLOAD;
                             break;
                         case 1:
-                            strMsg = BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_RECEIVE;
+                            strMsg = Resources2.UPDATE_MSG_STATUS_RECEIVE;
                             break;
                         case 2:
-                            strMsg = BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_DELETE_INFO;
+                            strMsg = Resources2.UPDATE_MSG_STATUS_DELETE_INFO;
                             break;
                         case 3:
-                            strMsg = BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_REGISTER_FONT;
+                            strMsg = Resources2.UPDATE_MSG_STATUS_REGISTER_FONT;
                             break;
                     }
                     m_MainForm.SetStatusText(strMsg);
@@ -172,7 +172,7 @@ internal sealed class ImageDownloader
                     }
                 }
 
-                m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_CONNECTION);
+                m_MainForm.SetStatusText(Resources2.UPDATE_MSG_STATUS_CONNECTION);
 
                 try
                 {
@@ -184,7 +184,7 @@ internal sealed class ImageDownloader
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_PORT_BUSY);
+                    m_MainForm.SetStatusText(Resources2.UPDATE_MSG_PORT_BUSY);
                     // A busy port counts as a failed pass. The outer loop then retries unless a
                     // stop was requested.
                     continue;
@@ -213,7 +213,7 @@ internal sealed class ImageDownloader
                     }
                     catch (Exception)
                     {
-                        m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_CONNECTION);
+                        m_MainForm.SetStatusText(Resources2.UPDATE_MSG_FAIL_CONNECTION);
                         bAbort = true;
                         break;
                     }
@@ -230,7 +230,7 @@ internal sealed class ImageDownloader
                         try
                         {
                             bFail = false;
-                            nReceive_Num = m_SerialPort.GetBytesToRead();
+                            nReceive_Num = m_SerialPort.BytesToRead();
                             if (nReceive_Num > 0)
                             {
                                 m_SerialPort.Read(ReceBytes, 0, 1);
@@ -247,7 +247,7 @@ internal sealed class ImageDownloader
                         }
                         catch (Exception)
                         {
-                            m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_CONNECTION);
+                            m_MainForm.SetStatusText(Resources2.UPDATE_MSG_FAIL_CONNECTION);
                             bAbort = true;
                             break;
                         }
@@ -265,11 +265,11 @@ internal sealed class ImageDownloader
 
                 if (bFail == true)
                 {
-                    m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL);
+                    m_MainForm.SetStatusText(Resources2.UPDATE_MSG_FAIL);
                     continue;
                 }
 
-                m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_SUCCESS);
+                m_MainForm.SetStatusText(Resources2.UPDATE_MSG_SUCCESS);
 
                 // The raw image is staged in file.bin under the per-user data folder and deleted
                 // after decoding. A read-only copy left behind is cleared first so Delete does not
@@ -297,9 +297,8 @@ internal sealed class ImageDownloader
                     }
                     bFail = false;
                     nReceive_Num = 0;
-                    // Waits up to about 500 polls of 1 ms or more for a whole block to arrive in
-                    // the driver buffer. A short final block never reaches m_uBlockSize, so it
-                    // always ends with bFail.
+                    // Waits up to about 500 polls of 1 ms or more for a whole block, or for what
+                    // remains of the file when that is less, to arrive in the driver buffer.
                     for (int j = 0; j < 500; ++j)
                     {
                         if (IsStopRequested() == true)
@@ -311,10 +310,10 @@ internal sealed class ImageDownloader
                         try
                         {
                             bFail = false;
-                            nReceive_Num = m_SerialPort.GetBytesToRead();
+                            nReceive_Num = m_SerialPort.BytesToRead();
                             // Reads everything pending, which can be more than one block. offset
                             // grows by the bytes actually read.
-                            if (nReceive_Num >= m_uBlockSize)
+                            if (nReceive_Num >= Math.Min(m_uBlockSize, m_uFileSize - offset))
                             {
                                 //Read this block. 
                                 m_SerialPort.Read(ReceBytes, 0, (int)nReceive_Num);
@@ -332,7 +331,7 @@ internal sealed class ImageDownloader
                         }
                         catch (Exception)
                         {
-                            m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_CONNECTION);
+                            m_MainForm.SetStatusText(Resources2.UPDATE_MSG_FAIL_CONNECTION);
                             bAbort = true;
                             break;
                         }
@@ -343,7 +342,7 @@ internal sealed class ImageDownloader
 
                     if (bFail)
                     {
-                        m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL);
+                        m_MainForm.SetStatusText(Resources2.UPDATE_MSG_FAIL);
                         bAbort = true;
                         break;
                     }
@@ -362,13 +361,13 @@ internal sealed class ImageDownloader
                         }
                         catch (Exception)
                         {
-                            m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_CONNECTION);
+                            m_MainForm.SetStatusText(Resources2.UPDATE_MSG_FAIL_CONNECTION);
                             bAbort = true;
                             break;
                         }
 
                         i += 1;
-                        m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_READCOUNT +
+                        m_MainForm.SetStatusText(Resources2.UPDATE_MSG_STATUS_READCOUNT +
                                     ((i * 100) / (total)).ToString() + "%");
 
                         // Thins progress updates for short transfers. Under 30 blocks the bar
@@ -400,7 +399,7 @@ internal sealed class ImageDownloader
                 wrFile = null;
                 if (offset >= m_uFileSize)
                 {
-                    m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_CHECK_IMAGE);
+                    m_MainForm.SetStatusText(Resources2.UPDATE_MSG_CHECK_IMAGE);
                     BinaryReader readFile = new BinaryReader(File.Open(dir, FileMode.Open), Encoding.GetEncoding("Shift-JIS"));
 
                     try
@@ -443,7 +442,7 @@ internal sealed class ImageDownloader
                             }
                         }
 
-                        m_MainForm.SetStatusText(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_SAVING);
+                        m_MainForm.SetStatusText(Resources2.UPDATE_MSG_SAVING);
 
                         // The file name has one-second resolution. Up to four tries, 300 ms apart,
                         // avoid overwriting an image saved in the same second. If all four names

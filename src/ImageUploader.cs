@@ -107,8 +107,8 @@ public sealed class ImageUploader
 
     /// <summary>
     /// Builds the ASCII header in field order: start byte, name (11 bytes, space-padded), flash
-    /// address (8 hex digits), total length (10 characters, zero-padded), block size (8 hex
-    /// digits). For example, length "00001A2B" becomes "0000001A2B".
+    /// address (8 hex digits), total length (10 characters, zero-padded), block size (4 hex
+    /// digits), 34 bytes in all. For example, length "00001A2B" becomes "0000001A2B".
     /// </summary>
     private string HeadFrame(string strTotalLength)
     {
@@ -127,7 +127,7 @@ public sealed class ImageUploader
         PacketHead += SystemHelper.TakeFirstBytes(strTotalLength, 10).PadLeft(10, '0');
 
         /* Send block size */
-        PacketHead += m_uBlockSize.ToString("X8");
+        PacketHead += m_uBlockSize.ToString("X4");
 
         return PacketHead;
     }
@@ -157,7 +157,7 @@ public sealed class ImageUploader
         int totalBlockNum;
         int remainder;
 
-        m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_CONNECTION);
+        m_MainForm.SetStatus(Resources2.UPDATE_MSG_STATUS_CONNECTION);
 
         var file = new FileInfo(fileName);
         fileSize = file.Length;
@@ -184,7 +184,7 @@ public sealed class ImageUploader
         fileStream.Close();
         fileStream = null;
 
-        m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_UPLOAD);
+        m_MainForm.SetStatus(Resources2.UPDATE_MSG_STATUS_UPLOAD);
         int percentNum = 0;
         string strMsg = string.Empty;
         // Waits only while no port name is set and the form does not report highlighting.
@@ -199,16 +199,16 @@ public sealed class ImageUploader
                 switch (percentNum % 4)
                 {
                     case 0:
-                        strMsg = BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_UPLOAD;
+                        strMsg = Resources2.UPDATE_MSG_STATUS_UPLOAD;
                         break;
                     case 1:
-                        strMsg = BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_RECEIVE;
+                        strMsg = Resources2.UPDATE_MSG_STATUS_RECEIVE;
                         break;
                     case 2:
-                        strMsg = BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_DELETE_INFO;
+                        strMsg = Resources2.UPDATE_MSG_STATUS_DELETE_INFO;
                         break;
                     case 3:
-                        strMsg = BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_REGISTER_FONT;
+                        strMsg = Resources2.UPDATE_MSG_STATUS_REGISTER_FONT;
                         break;
                 }
                 m_MainForm.SetStatus(strMsg);
@@ -241,7 +241,7 @@ public sealed class ImageUploader
             // disposes the port and retries, up to 20 passes in total.
             while (true)
             {
-                m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_CONNECTION);
+                m_MainForm.SetStatus(Resources2.UPDATE_MSG_STATUS_CONNECTION);
 
                 try
                 {
@@ -254,7 +254,7 @@ public sealed class ImageUploader
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_PORT_BUSY);
+                    m_MainForm.SetStatus(Resources2.UPDATE_MSG_PORT_BUSY);
                     ret = -1;
                     return ret;
                 }
@@ -275,7 +275,7 @@ public sealed class ImageUploader
                         {
                             bFailure = false;
 
-                            nReceive_Num = m_SerialPort.GetBytesToRead();
+                            nReceive_Num = m_SerialPort.BytesToRead();
                             if (nReceive_Num > 0)
                             {
                                 m_SerialPort.Read(ReceBytes, 0, (int)nReceive_Num);
@@ -291,7 +291,7 @@ public sealed class ImageUploader
                                     }
                                     catch (Exception)
                                     {
-                                        m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_CONNECTION);
+                                        m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL_CONNECTION);
                                         ret = -1;
                                         return ret;
                                     }
@@ -307,7 +307,7 @@ public sealed class ImageUploader
                                         m_SerialPort.Write(E_ACK, 0, 1);
                                     }
                                     catch { }
-                                    m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_MISMATCH);
+                                    m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL_MISMATCH);
                                     Thread.Sleep(500);
                                     ret = -1;
                                     return ret;
@@ -325,7 +325,7 @@ public sealed class ImageUploader
                                 {
                                     if (!m_bFontProgrammer)
                                     {
-                                        m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_CONNECTION);
+                                        m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL_CONNECTION);
                                         ret = -1;
                                         return ret;
                                     }
@@ -339,7 +339,7 @@ public sealed class ImageUploader
                         }
                         catch (Exception)
                         {
-                            m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_CONNECTION);
+                            m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL_CONNECTION);
                             ret = -1;
                             return ret;
                         }
@@ -369,7 +369,7 @@ public sealed class ImageUploader
                         continue;
                     }
 
-                    m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL);
+                    m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL);
                     ret = -1;
                     return ret;
                 }
@@ -391,13 +391,13 @@ public sealed class ImageUploader
                 }
                 catch (Exception)
                 {
-                    m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_TIMEOUT); //send message fail
+                    m_MainForm.SetStatus(Resources2.UPDATE_MSG_TIMEOUT); //send message fail
                     ret = -1; return ret;
                 }
             }
 
             /* Send SOH */
-            m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_DELETE_INFO);
+            m_MainForm.SetStatus(Resources2.UPDATE_MSG_STATUS_DELETE_INFO);
 
             try
             {
@@ -405,7 +405,7 @@ public sealed class ImageUploader
             }
             catch (Exception)
             {
-                m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_TIMEOUT); //send message fail
+                m_MainForm.SetStatus(Resources2.UPDATE_MSG_TIMEOUT); //send message fail
                 ret = -1; return ret;
             }
 
@@ -423,7 +423,7 @@ public sealed class ImageUploader
                     try
                     {
                         bFailure = false;
-                        nReceive_Num = m_SerialPort.GetBytesToRead();
+                        nReceive_Num = m_SerialPort.BytesToRead();
                         if (nReceive_Num > 0)
                         {
                             m_SerialPort.Read(ReceBytes, 0, (int)nReceive_Num);
@@ -434,7 +434,7 @@ public sealed class ImageUploader
                             }
                             else if (ReceBytes.Contains(E_NAK[0]))
                             {
-                                m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_CORRUPT);
+                                m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL_CORRUPT);
                                 ret = -1;
                                 return ret;
                             }
@@ -446,7 +446,7 @@ public sealed class ImageUploader
                                     m_SerialPort.Write(E_ACK, 0, 1);
                                 }
                                 catch { }
-                                m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_MISMATCH);
+                                m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL_MISMATCH);
                                 Thread.Sleep(500);
                                 ret = -1;
                                 return ret;
@@ -460,7 +460,7 @@ public sealed class ImageUploader
                     }
                     catch (Exception)
                     {
-                        m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_CONNECTION);
+                        m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL_CONNECTION);
                         ret = -1; return ret;
                     }
                 }
@@ -473,14 +473,14 @@ public sealed class ImageUploader
 
             if (bFailure)
             {
-                m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL);
+                m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL);
                 ret = -1;
                 return ret;
             }
             //Write font
             i++;
             m_MainForm.SetProgress(i);
-            m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_REGISTER_FONT + ((i * 100) / (totalBlockNum + 1)).ToString() + "%");
+            m_MainForm.SetStatus(Resources2.UPDATE_MSG_STATUS_REGISTER_FONT + ((i * 100) / (totalBlockNum + 1)).ToString() + "%");
 
             rdFile = new BinaryReader(File.Open(fileName, FileMode.Open), Encoding.GetEncoding("Shift-JIS"));
             Thread.Sleep(100);
@@ -505,7 +505,7 @@ public sealed class ImageUploader
                 }
                 catch
                 {
-                    m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_TIMEOUT); //send message fail
+                    m_MainForm.SetStatus(Resources2.UPDATE_MSG_TIMEOUT); //send message fail
                     ret = -1; return ret;
                 }
 
@@ -522,7 +522,7 @@ public sealed class ImageUploader
                         try
                         {
                             bFailure = false;
-                            nReceive_Num = m_SerialPort.GetBytesToRead();
+                            nReceive_Num = m_SerialPort.BytesToRead();
                             if (nReceive_Num > 0)
                             {
                                 m_SerialPort.Read(ReceBytes, 0, 1);
@@ -538,7 +538,7 @@ public sealed class ImageUploader
                                         m_SerialPort.Write(E_ACK, 0, 1);
                                     }
                                     catch { }
-                                    m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_MISMATCH);
+                                    m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL_MISMATCH);
                                     Thread.Sleep(500);
                                     ret = -1;
                                     return ret;
@@ -552,7 +552,7 @@ public sealed class ImageUploader
                         }
                         catch (Exception)
                         {
-                            m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_TIMEOUT); //send message fail
+                            m_MainForm.SetStatus(Resources2.UPDATE_MSG_TIMEOUT); //send message fail
                             ret = -1; return ret;
                         }
                     }
@@ -566,13 +566,13 @@ public sealed class ImageUploader
 
                 if (bFailure)
                 {
-                    m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL);
+                    m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL);
                     ret = -1;
                     return ret;
                 }
 
                 i++;
-                m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_STATUS_REGISTER_FONT + ((i * 100) / (totalBlockNum + 1)).ToString() + "%");
+                m_MainForm.SetStatus(Resources2.UPDATE_MSG_STATUS_REGISTER_FONT + ((i * 100) / (totalBlockNum + 1)).ToString() + "%");
 
                 // Same thinning as the download: under 30 blocks the bar moves on i = 2, 10,
                 // 18...; under 100 blocks on i = 2, 6, 10...
@@ -622,12 +622,12 @@ public sealed class ImageUploader
             else
                 Thread.Sleep(500);
 
-            m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_SUCCESS);
+            m_MainForm.SetStatus(Resources2.UPDATE_MSG_SUCCESS);
         }
         catch
         {
             ret = -1;
-            m_MainForm.SetStatus(BRISADEX.Updater.Properties.Resources.UPDATE_MSG_FAIL_CONNECTION);
+            m_MainForm.SetStatus(Resources2.UPDATE_MSG_FAIL_CONNECTION);
         }
         finally
         {

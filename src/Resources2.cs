@@ -33,4 +33,124 @@ internal sealed class Resources2
     {
         resourceCulture = value;
     }
+
+    internal static string UPDATE_MSG_CHECK_IMAGE
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_CHECK_IMAGE", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_FAIL
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_FAIL", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_FAIL_CONNECTION
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_FAIL_CONNECTION", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_FAIL_CORRUPT
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_FAIL_CORRUPT", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_FAIL_MISMATCH
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_FAIL_MISMATCH", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_PORT_BUSY
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_PORT_BUSY", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_SAVING
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_SAVING", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_STATUS_CONNECTION
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_STATUS_CONNECTION", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_STATUS_DELETE_INFO
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_STATUS_DELETE_INFO", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_STATUS_READCOUNT
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_STATUS_READCOUNT", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_STATUS_RECEIVE
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_STATUS_RECEIVE", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_STATUS_REGISTER_FONT
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_STATUS_REGISTER_FONT", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_STATUS_UPLOAD
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_STATUS_UPLOAD", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_SUCCESS
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_SUCCESS", resourceCulture);
+        }
+    }
+
+    internal static string UPDATE_MSG_TIMEOUT
+    {
+        get
+        {
+            return GetResourceManager().GetString("UPDATE_MSG_TIMEOUT", resourceCulture);
+        }
+    }
 }
