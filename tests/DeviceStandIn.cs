@@ -26,7 +26,7 @@ internal sealed class DeviceStandIn : IDisposable
         process = Process.Start(start);
         process.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
         process.BeginOutputReadLine();
-        while (!File.Exists(port))
+        for (int i = 0; i < 500 && !File.Exists(port); i++)
         {
             Thread.Sleep(10);
         }
