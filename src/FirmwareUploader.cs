@@ -59,7 +59,7 @@ sealed class FirmwareUploader
 
     /// <summary>
     /// Copies the default-target binary to a per-port name so several ports can send the same
-    /// image; on failure the name is still returned.
+    /// image; on failure the marker error0 is returned.
     /// </summary>
     private string CopyTempFile(string pathname)
     {
@@ -80,6 +80,7 @@ sealed class FirmwareUploader
         }
         catch
         {
+            return @"error0";
         }
         return serialport;
     }
@@ -173,7 +174,7 @@ sealed class FirmwareUploader
         }
         catch
         {
-            return;
+            throw;
         }
         finally
         {
@@ -577,6 +578,11 @@ sealed class FirmwareUploader
                 {
                     ReadFileHeader(filelist[gi]);
                     filename = CopyTempFile(filelist[gi]);
+                    if (filename == @"error0")
+                    {
+                        _form.SetStatus(Path.GetFileName(filelist[gi]) + @" の送出準備ができませんでした。");
+                        goto END;   // !!
+                    }
                     // Waits for the copied binary to appear; a stop breaks out but leaves the
                     // transfer continuing with that name.
                     while (!File.Exists(filename))
@@ -694,14 +700,15 @@ sealed class FirmwareUploader
                         Thread.Sleep(100);
                         try
                         {
-                            result = false;
+                            result = true;
 
                             ret = _spPort.BytesToRead();
                             if (0 < ret)
                             {
-                                _spPort.Read(buffer, 0, ret);
-                                // The whole 256-byte buffer is searched, so bytes left over from
-                                // an earlier, longer read can still match here.
+                                Array.Clear(buffer, 0, buffer.Length);
+                                _spPort.Read(buffer, 0, Math.Min(ret, buffer.Length));
+                                // The buffer is cleared before each read, so only the bytes just
+                                // read can match here.
                                 if (buffer.Contains(_Cb[0]))   // BootLoaderからの要求電文
                                 {
                                     try
@@ -810,7 +817,8 @@ sealed class FirmwareUploader
                     try
                     {
                         string newHeaderString = StringDecoder.DecodeString(898557500);
-                        newHeaderString += (System.DateTime.Now).ToString("yyDDDHHmmss");
+                        System.DateTime now = System.DateTime.Now;
+                        newHeaderString += now.ToString("yy") + now.DayOfYear.ToString("000") + now.ToString("HHmmss");
                         byte[] newHeader = System.Text.Encoding.GetEncoding(@"Shift_JIS").GetBytes(newHeaderString);
                         _spPort.Write(newHeader, 0, newHeaderString.Length);
                     }
@@ -848,13 +856,15 @@ sealed class FirmwareUploader
                     Thread.Sleep(10);
                     try
                     {
-                        result = false;
+                        result = true;
                         ret = _spPort.BytesToRead();
                         if (ret > 0)
                         {
-                            _spPort.Read(buffer, 0, ret);
+                            Array.Clear(buffer, 0, buffer.Length);
+                            _spPort.Read(buffer, 0, Math.Min(ret, buffer.Length));
                             if (buffer.Contains(_Rb[0]))
                             {
+                                result = false;
                                 break;
                             }
                             else if (buffer.Contains(_Xb[0]))
@@ -952,16 +962,18 @@ sealed class FirmwareUploader
                         }
                         try
                         {
-                            result = false;
+                            result = true;
                             ret = _spPort.BytesToRead();
                             if (ret > 0)
                             {
                                 // Only one byte is read per poll, so a block acknowledgement is
                                 // taken from the first pending byte and any others wait for the
                                 // next poll.
+                                Array.Clear(buffer, 0, buffer.Length);
                                 _spPort.Read(buffer, 0, 1);
                                 if (buffer.Contains(_Rb[0]))
                                 {
+                                    result = false;
                                     break;
                                 }
                                 else if (buffer.Contains(_ETXb[0]))

@@ -233,9 +233,10 @@ internal sealed class ImageDownloader
                             nReceive_Num = m_SerialPort.BytesToRead();
                             if (nReceive_Num > 0)
                             {
+                                Array.Clear(ReceBytes, 0, ReceBytes.Length);
                                 m_SerialPort.Read(ReceBytes, 0, 1);
-                                // Contains scans the whole buffer, so a sync byte left there from
-                                // an earlier pass also counts as a match.
+                                // The buffer is cleared first, so a sync byte left there from an
+                                // earlier pass does not count as a match.
                                 if (ReceBytes.Contains(SyncCommand[0]) == true)
                                     break;
                             }
@@ -466,7 +467,10 @@ internal sealed class ImageDownloader
 
                         m_MainForm.SetProgressRange(0, 100);
                     }
-                    catch { }
+                    catch
+                    {
+                        m_MainForm.SetStatusText(Resources2.UPDATE_MSG_FAIL);
+                    }
                     finally
                     {
                         if ((readFile != null))
@@ -489,7 +493,10 @@ internal sealed class ImageDownloader
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                m_MainForm.SetStatusText(Resources2.UPDATE_MSG_FAIL_CONNECTION);
+            }
             finally
             {
                 if (wrFile != null)

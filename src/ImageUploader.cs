@@ -273,12 +273,13 @@ public sealed class ImageUploader
                     {
                         try
                         {
-                            bFailure = false;
+                            bFailure = true;
 
                             nReceive_Num = m_SerialPort.BytesToRead();
                             if (nReceive_Num > 0)
                             {
-                                m_SerialPort.Read(ReceBytes, 0, (int)nReceive_Num);
+                                Array.Clear(ReceBytes, 0, ReceBytes.Length);
+                                m_SerialPort.Read(ReceBytes, 0, Math.Min((int)nReceive_Num, ReceBytes.Length));
                                 // The reader's ENQ is answered with SYN after a 100 ms pause,
                                 // which ends the handshake.
                                 if (ReceBytes.Contains(E_ENQ[0]))
@@ -422,14 +423,16 @@ public sealed class ImageUploader
                 {
                     try
                     {
-                        bFailure = false;
+                        bFailure = true;
                         nReceive_Num = m_SerialPort.BytesToRead();
                         if (nReceive_Num > 0)
                         {
-                            m_SerialPort.Read(ReceBytes, 0, (int)nReceive_Num);
+                            Array.Clear(ReceBytes, 0, ReceBytes.Length);
+                            m_SerialPort.Read(ReceBytes, 0, Math.Min((int)nReceive_Num, ReceBytes.Length));
 
                             if (ReceBytes.Contains(E_ACK[0]))
                             {
+                                bFailure = false;
                                 break;
                             }
                             else if (ReceBytes.Contains(E_NAK[0]))
@@ -521,13 +524,15 @@ public sealed class ImageUploader
                     {
                         try
                         {
-                            bFailure = false;
+                            bFailure = true;
                             nReceive_Num = m_SerialPort.BytesToRead();
                             if (nReceive_Num > 0)
                             {
+                                Array.Clear(ReceBytes, 0, ReceBytes.Length);
                                 m_SerialPort.Read(ReceBytes, 0, 1);
                                 if (ReceBytes.Contains(E_ACK[0]))
                                 {
+                                    bFailure = false;
                                     break;
                                 }
                                 else if (ReceBytes.Contains(E_CAN[0]))

@@ -421,6 +421,7 @@ public sealed class MainForm2 : Form {
     // Device-change messages for the class GUID above are sent to this form's WndProc. The handle
     // is kept so it can be unregistered on close.
     devNotify = NativeMethods.RegisterDeviceNotification(formHandle, devBroadcastDeviceInterface, 4);
+    Marshal.FreeHGlobal(devBroadcastDeviceInterface);
   }
 
   //=========================================================
@@ -644,9 +645,9 @@ public sealed class MainForm2 : Form {
   //============================================================
   // Note：コンボボックスにアイテムを重複しない形で最新のものを先頭にして登録する
   private void AddPathItem(string path) {
-    // Folders are never added to the history. The list holds no duplicates, the newest entry is at
-    // index 0, and it keeps at most 15 items, so the oldest is dropped.
-    if(!Directory.Exists(path)) {
+    // Folders and empty paths are never added to the history. The list holds no duplicates, the
+    // newest entry is at index 0, and it keeps at most 15 items, so the oldest is dropped.
+    if(path.Length > 0 && !Directory.Exists(path)) {
       // A path with this extension is stored with its extension replaced, so the history holds the
       // other form of the file name.
       if(Path.GetExtension(path) == StringDecoder.DecodeString(898558755)) {
@@ -834,8 +835,10 @@ public sealed class MainForm2 : Form {
     if((e.State & DrawItemState.Disabled) == 0) {
       e.DrawBackground();
     }
-    e.Graphics.DrawString(combo.Items[e.Index].ToString(), this.Font,
-      new SolidBrush(e.ForeColor), e.Bounds.X, e.Bounds.Y);
+    using(SolidBrush brush = new SolidBrush(e.ForeColor)) {
+      e.Graphics.DrawString(combo.Items[e.Index].ToString(), this.Font,
+        brush, e.Bounds.X, e.Bounds.Y);
+    }
     e.DrawFocusRectangle();
   }
   private void cmbDevList_DrawItem(object sender, DrawItemEventArgs e) {

@@ -545,11 +545,12 @@ public sealed class SerialFileTransfer
 
                         try
                         {
-                            timedOut = false;
+                            timedOut = true;
                             available = connection.BytesToRead();
                             if (available > 0x00)
                             {
-                                connection.Read(readBuffer, 0x00, available);
+                                Array.Clear(readBuffer, 0x00, readBuffer.Length);
+                                connection.Read(readBuffer, 0x00, Math.Min(available, readBuffer.Length));
                                 if (readBuffer.Contains(enq[0x00]))
                                 {
                                     try
@@ -702,13 +703,15 @@ public sealed class SerialFileTransfer
 
                     try
                     {
-                        timedOut = false;
+                        timedOut = true;
                         available = connection.BytesToRead();
                         if (available > 0)
                         {
-                            connection.Read(readBuffer, 0x00, available);
+                            Array.Clear(readBuffer, 0x00, readBuffer.Length);
+                            connection.Read(readBuffer, 0x00, Math.Min(available, readBuffer.Length));
                             if (readBuffer.Contains(ack[0x00]))
                             {
+                                timedOut = false;
                                 break;
                             }
                             else if (readBuffer.Contains(nak[0x00]))
@@ -812,13 +815,15 @@ public sealed class SerialFileTransfer
 
                         try
                         {
-                            timedOut = false;
+                            timedOut = true;
                             available = connection.BytesToRead();
                             if (available > 0x00)
                             {
+                                Array.Clear(readBuffer, 0x00, readBuffer.Length);
                                 connection.Read(readBuffer, 0x00, 0x01);
                                 if (readBuffer.Contains(ack[0x00]))
                                 {
+                                    timedOut = false;
                                     break;
                                 }
                                 else if (readBuffer.Contains(can[0x00]))
@@ -982,6 +987,10 @@ public sealed class SerialFileTransfer
 
                 form.SetProgressRange(0, 100);
             }
+        }
+        catch
+        {
+            form.SetStatusText(StringDecoder.DecodeString(898557770));
         }
         finally
         {
@@ -1555,7 +1564,7 @@ public sealed class SerialFileTransfer
             }
             catch
             {
-
+                form.SetStatusText(StringDecoder.DecodeString(898557770));
             }
             finally
             {

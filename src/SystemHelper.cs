@@ -160,8 +160,8 @@ internal static class SystemHelper
         IntPtr hSubKey = IntPtr.Zero;
         IntPtr hLocalMachine = GetRegistryKeyHandle(Registry.LocalMachine);
         uint type = 0;
-        // Holds up to 511 characters. size is reset to the capacity before each query because the
-        // call overwrites it.
+        // Holds up to 511 characters. size is reset to the capacity in bytes before each query
+        // because the call overwrites it.
         StringBuilder data = new StringBuilder(512);
         uint size = 511;
         try
@@ -179,7 +179,7 @@ internal static class SystemHelper
                         values = new string[names.Length];
                         for (int i = 0; i < names.Length; i++)
                         {
-                            size = (uint)data.Capacity;
+                            size = (uint)data.Capacity * sizeof(char);
                             data.Length = 0;
                             RegQueryValueEx(hSubKey, names[i], 0, out type, data, ref size);
                             values[i] = data.ToString();
@@ -258,7 +258,8 @@ internal static class SystemHelper
             {
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(StringDecoder.DecodeString(898561566), StringDecoder.DecodeString(898561551)))
                 {
-                    foreach (ManagementBaseObject device in searcher.Get())
+                    using (ManagementObjectCollection devices = searcher.Get())
+                    foreach (ManagementBaseObject device in devices)
                     {
                         string caption = device.GetPropertyValue(StringDecoder.DecodeString(898561444)).ToString();
                         // Expects captions such as "... (COM3)". A caption without '(' throws and

@@ -57,8 +57,10 @@ public sealed partial class ImageViewerForm : Form
 
     private void ImageViewerForm_Closing(object sender, FormClosingEventArgs e)
     {
-        // Disposing releases the file lock taken by loading from file.
-        pictureBox1.Image.Dispose();
+        // Disposing releases the file lock taken by loading from file; there is none when no
+        // image was loaded.
+        if (pictureBox1.Image != null)
+            pictureBox1.Image.Dispose();
         pictureBox1.Image = null;
     }
 }

@@ -46,11 +46,29 @@ public sealed class DriveCopyFormTests
 
             string[] reports = device.Reports(2);
             Assert.Equal(2, reports.Length);
-            Assert.Matches("^file 1: timestamp=\\S+ name=BOARDFIRM-A address=00001000 length=108 block=1FFE md5=match$", reports[0]);
+            Assert.Matches("^file 1: timestamp=898557500\\d{11} name=BOARDFIRM-A address=00001000 length=108 block=1FFE md5=match$", reports[0]);
             Assert.Matches("^file 2: timestamp= name=BOARDFIRM-B address=00002000 length=103 block=1FFE md5=match$", reports[1]);
             Assert.Equal(Bytes(44, 0).Concat(Enumerable.Repeat((byte)0xFF, 20)).Concat(Bytes(44, 100)), File.ReadAllBytes("out/1.bin"));
             Assert.Equal(Bytes(44, 50).Concat(Bytes(59, 150)), File.ReadAllBytes("out/2.bin"));
             Assert.Equal("b.hex を起動中です…", form.Controls.Find("lblStatus", false)[0].Text);
+        }
+    }
+
+    [Fact]
+    public void BasicModeWithoutTheDefaultTargetsBinaryStopsAtOnce()
+    {
+        File.WriteAllLines("c.hex", new[] { NameRecord("BOARDFIRM-C"), ":030" + "001000" + Hex(Bytes(44, 0)) + "00" });
+        using (DeviceStandIn device = new DeviceStandIn("COM7"))
+        using (DriveCopyForm form = OpenForm(Path.GetFullPath("c.hex")))
+        using (Timer cancel = new Timer { Interval = 5000 })
+        {
+            ((CheckBox)form.Controls.Find("chkBasic", false)[0]).Checked = true;
+            cancel.Tick += (sender, e) => ((Button)form.Controls.Find("btnCancel", false)[0]).PerformClick();
+            cancel.Start();
+            ((Button)form.Controls.Find("btnStart", false)[0]).PerformClick();
+
+            Assert.Equal("c.hex の送出準備ができませんでした。", form.Controls.Find("lblStatus", false)[0].Text);
+            Assert.Empty(device.Reports(0));
         }
     }
 
