@@ -21,7 +21,7 @@ sealed class FirmwareUploader
     private int _wait1;
     private uint _targetaddress;
     private uint _writesize;
-    private bool _showProgress;
+    private bool _reducedReporting;
     private bool _ftfEX_flag;
     private bool _timestamp_flag;
     private bool _ftfBasic_flag;
@@ -34,28 +34,27 @@ sealed class FirmwareUploader
     {
     }
 
-    private static readonly int _washSize = 8200;
+    private static readonly int _bufferSize = 8200;
     private static readonly string _hexSuffix = StringDecoder.DecodeString(898559203);
     private static readonly string _binSuffix = StringDecoder.DecodeString(898559198);
     /// <summary>
     /// Single-byte protocol values are sent and matched by their first element.
     /// </summary>
-    private byte[] _rb = new byte[1];
-    private byte[] _ab = { 0x01 };
-    private byte[] _Cb = { 0x05 };
-    private byte[] _Rb = { 0x06 };
-    private byte[] _Xb = { 0x15 };
-    private byte[] _Yb = { 0x16 };
-    private byte[] _ETXb = { 0x18 };
-    private byte[] _FILLb = { 0xff };
+    private byte[] _soh = { 0x01 };
+    private byte[] _enq = { 0x05 };
+    private byte[] _ack = { 0x06 };
+    private byte[] _nak = { 0x15 };
+    private byte[] _syn = { 0x16 };
+    private byte[] _can = { 0x18 };
+    private byte[] _fill = { 0xff };
 
     public bool IsStopRequested() { return _stopRequested; }
     public void SetStopRequested(bool stop) { _stopRequested = stop; }
     public bool IsTransferring() { return _threadRunning; }
     private void SetTransferring(bool running) { _threadRunning = running; }
     public bool IsThreadAlive() { return _tmain != null && _tmain.IsAlive; }
-    public bool GetShowProgress() { return _showProgress; }
-    public void SetShowProgress(bool show) { _showProgress = show; }
+    public bool IsReducedReporting() { return _reducedReporting; }
+    public void SetReducedReporting(bool reduced) { _reducedReporting = reduced; }
 
     /// <summary>
     /// Copies the default-target binary to a per-port name so several ports can send the same
@@ -172,10 +171,6 @@ sealed class FirmwareUploader
                 break;
             }
         }
-        catch
-        {
-            throw;
-        }
         finally
         {
             if (sr != null)
@@ -249,12 +244,12 @@ sealed class FirmwareUploader
             {
                 return @"error1";
             }
-            bool roadThree = true;
-            uint adrsOfSection = 0;
-            uint nextAdrsOfSection = 0;
-            uint nextAdrsOfSectionOfBin = 0;
+            bool firstRecord = true;
+            uint spinnerStep = 0;
+            uint address = 0;
+            uint nextAddress = 0;
             uint counter = 0;
-            string name = string.Empty;
+            string statusText = string.Empty;
             while (sr.Peek() >= 0)
             {
                 if (IsStopRequested())
@@ -283,29 +278,29 @@ sealed class FirmwareUploader
                 ln = ln - type - 1;
                 // The first data record's address becomes the image base address; later records
                 // are placed relative to the running end address.
-                if (roadThree)
+                if (firstRecord)
                 {
                     _targetaddress = Convert.ToUInt32(SystemHelper.SubstringBytes(sz, 5, type * 2), 16);
-                    roadThree = false;
-                    nextAdrsOfSection = _targetaddress;
-                    nextAdrsOfSectionOfBin = nextAdrsOfSection;
+                    firstRecord = false;
+                    address = _targetaddress;
+                    nextAddress = address;
                 }
                 else
                 {
-                    nextAdrsOfSection = Convert.ToUInt32(SystemHelper.SubstringBytes(sz, 5, type * 2), 16);
+                    address = Convert.ToUInt32(SystemHelper.SubstringBytes(sz, 5, type * 2), 16);
                 }
                 // A gap is filled with 0xFF; for an end at 0x100 and next record at 0x110, 16 fill
                 // bytes are written. Going backward gives a negative count and no fill.
-                if (nextAdrsOfSection != nextAdrsOfSectionOfBin)
+                if (address != nextAddress)
                 {
-                    int diff = unchecked((int)(nextAdrsOfSection - nextAdrsOfSectionOfBin));
+                    int diff = unchecked((int)(address - nextAddress));
                     for (int i = 0; i < diff; i++)
                     {
-                        bw.Write(_FILLb);    // bin
+                        bw.Write(_fill);    // bin
                     }
                 }
                 wb = new byte[ln];
-                nextAdrsOfSectionOfBin = nextAdrsOfSection + unchecked((uint)ln);
+                nextAddress = address + unchecked((uint)ln);
                 for (int i = 0; i < ln; i++)
                 {
                     wb[i] = (byte)Convert.ToInt32(SystemHelper.SubstringBytes(sz, 5 + type * 2 + i * 2, 2), 16);
@@ -315,27 +310,27 @@ sealed class FirmwareUploader
                 if (10000 < (++counter))
                 {
                     counter = 0;
-                    if (4 <= (++adrsOfSection))
+                    if (4 <= (++spinnerStep))
                     {
-                        adrsOfSection = 0;
+                        spinnerStep = 0;
                     }
-                    name = Path.GetFileName(pathname) + @"を解析中。";
-                    switch (adrsOfSection % 4)
+                    statusText = Path.GetFileName(pathname) + @"を解析中。";
+                    switch (spinnerStep % 4)
                     {
                         case 1:
-                            name += @" ｜";
+                            statusText += @" ｜";
                             break;
                         case 2:
-                            name += @" ／";
+                            statusText += @" ／";
                             break;
                         case 3:
-                            name += @" ―";
+                            statusText += @" ―";
                             break;
                         case 0:
                         default:
                             break;
                     }
-                    _form.SetStatus(name);
+                    _form.SetStatus(statusText);
                 }
             }
         }
@@ -441,15 +436,14 @@ sealed class FirmwareUploader
     /// Builds the text header: start byte, name cut or padded to 11, address as 8 hex digits,
     /// length padded to 10, block size as 4 hex digits.
     /// </summary>
-    private string BuildSoundArray(string str)
+    private string BuildHeader(string totalLength)
     {
-        string b = string.Empty;
-        b = Encoding.GetEncoding("Shift_JIS").GetString(_ab, 0, 1);
-        b += SystemHelper.TakeFirstBytes(this._targetname, 11).PadRight(11, ' ');
-        b += this._targetaddress.ToString("x8");
-        b += SystemHelper.TakeFirstBytes(str, 10).PadLeft(10, '0');
-        b += this._writesize.ToString("x4");
-        return b;
+        string header = Encoding.GetEncoding("Shift_JIS").GetString(_soh, 0, 1);
+        header += SystemHelper.TakeFirstBytes(this._targetname, 11).PadRight(11, ' ');
+        header += this._targetaddress.ToString("x8");
+        header += SystemHelper.TakeFirstBytes(totalLength, 10).PadLeft(10, '0');
+        header += this._writesize.ToString("x4");
+        return header;
     }
 
     /// <summary>
@@ -467,8 +461,8 @@ sealed class FirmwareUploader
         int ret = 0;
         bool result = false;
 
-        int progresscounter2 = 0;
-        bool suddenflag = true;
+        int retryCount = 0;
+        bool shouldReport = true;
         uint filecounter;
 
         string[] filelist = { string.Empty, string.Empty, string.Empty };
@@ -532,8 +526,8 @@ sealed class FirmwareUploader
         _form.IsReady = true;
 
         _form.SetStatus(@"送出の準備ができました。");
-        int bountcounter = 0;
-        string str = string.Empty;
+        int spinnerStep = 0;
+        string statusText = string.Empty;
         // Waits here, animating the status every 300 ms, until the form reports a matching entry
         // or a stop is requested.
         while (!_form.HasMatchingEntry())
@@ -542,26 +536,26 @@ sealed class FirmwareUploader
             {
                 goto END;
             }
-            if (4 <= (++bountcounter))
+            if (4 <= (++spinnerStep))
             {
-                bountcounter = 0;
+                spinnerStep = 0;
             }
-            switch (bountcounter % 4)
+            switch (spinnerStep % 4)
             {
                 case 0:
-                    str = @"送出の準備ができました。";
+                    statusText = @"送出の準備ができました。";
                     break;
                 case 1:
-                    str = @"送出の準備ができました.";
+                    statusText = @"送出の準備ができました.";
                     break;
                 case 2:
-                    str = @"送出の準備ができました..";
+                    statusText = @"送出の準備ができました..";
                     break;
                 case 3:
-                    str = @"送出の準備ができました...";
+                    statusText = @"送出の準備ができました...";
                     break;
             }
-            _form.SetStatus(str);
+            _form.SetStatus(statusText);
             Thread.Sleep(300);
         }
 
@@ -570,9 +564,9 @@ sealed class FirmwareUploader
             for (gi = 0; gi < filecounter; gi++)
             {
                 progresscounter = 0;
-                progresscounter2 = 0;
+                retryCount = 0;
                 result = false;
-                suddenflag = true;
+                shouldReport = true;
                 string filename;
                 if (_ftfBasic_flag)
                 {
@@ -624,9 +618,9 @@ sealed class FirmwareUploader
                 count = fi.Length;
                 // The last block carries the remainder; for a 1000-byte file and block size 256,
                 // three full blocks and one of 232 bytes give four blocks.
-                int hit = unchecked((int)(count % _writesize));
+                int tail = unchecked((int)(count % _writesize));
                 int cntblockmax = 0;
-                if (hit == 0)
+                if (tail == 0)
                 {
                     cntblockmax = unchecked((int)(count / _writesize));
                 }
@@ -634,7 +628,7 @@ sealed class FirmwareUploader
                 {
                     cntblockmax = unchecked((int)(count / _writesize)) + 1;
                 }
-                byte[] header = Encoding.GetEncoding(@"Shift_JIS").GetBytes(BuildSoundArray(count.ToString(@"x10")));
+                byte[] header = Encoding.GetEncoding(@"Shift_JIS").GetBytes(BuildHeader(count.ToString(@"x10")));
 
                 MD5CryptoServiceProvider md5Prov = new MD5CryptoServiceProvider();
 
@@ -676,7 +670,7 @@ sealed class FirmwareUploader
                     {
                         if (_spPort == null)
                         {
-                            _spPort = new SerialConnection(new PortSettings(_portName, 115200, 8, StopBits.One, Parity.None, false, false, _washSize, _washSize));
+                            _spPort = new SerialConnection(new PortSettings(_portName, 115200, 8, StopBits.One, Parity.None, false, false, _bufferSize, _bufferSize));
                             _spPort.SetWriteTimeout(1000);
                             _spPort.SetReadTimeout(1000);
                         }
@@ -709,7 +703,7 @@ sealed class FirmwareUploader
                                 _spPort.Read(buffer, 0, Math.Min(ret, buffer.Length));
                                 // The buffer is cleared before each read, so only the bytes just
                                 // read can match here.
-                                if (buffer.Contains(_Cb[0]))   // BootLoaderからの要求電文
+                                if (buffer.Contains(_enq[0]))   // BootLoaderからの要求電文
                                 {
                                     try
                                     {
@@ -717,7 +711,7 @@ sealed class FirmwareUploader
 
                                         // データ送出をリクエストする
                                         Thread.Sleep(100);
-                                        _spPort.Write(_Yb, 0, 1);
+                                        _spPort.Write(_syn, 0, 1);
                                     }
                                     catch (Exception)
                                     {
@@ -729,13 +723,13 @@ sealed class FirmwareUploader
                                     }
                                     break;
                                 }
-                                else if (buffer.Contains(_ETXb[0]))
+                                else if (buffer.Contains(_can[0]))
                                 {
                                     // チェック失敗
                                     try
                                     {
-                                        _spPort.Write(_ETXb, 0, 1);
-                                        _spPort.Write(_Rb, 0, 1);	// 電文なしで異常時なのでRを送る
+                                        _spPort.Write(_can, 0, 1);
+                                        _spPort.Write(_ack, 0, 1);	// 電文なしで異常時なのでRを送る
                                     }
                                     catch
                                     {
@@ -749,7 +743,7 @@ sealed class FirmwareUploader
                             {
                                 try
                                 {
-                                    _spPort.Write(_Cb, 0, 1);
+                                    _spPort.Write(_enq, 0, 1);
                                 }
                                 catch (Exception)
                                 {
@@ -791,7 +785,7 @@ sealed class FirmwareUploader
                     }
                     // The handshake is retried up to 20 times with a fresh port before the user is
                     // asked to check the connection.
-                    if (20 <= (++progresscounter2))
+                    if (20 <= (++retryCount))
                     {
                         _form.SetStatus(@"デバイスの接続状態を再確認してください。");
                         goto END;   // !!
@@ -817,9 +811,9 @@ sealed class FirmwareUploader
                     try
                     {
                         string newHeaderString = StringDecoder.DecodeString(898557500);
-                        System.DateTime now = System.DateTime.Now;
+                        DateTime now = DateTime.Now;
                         newHeaderString += now.ToString("yy") + now.DayOfYear.ToString("000") + now.ToString("HHmmss");
-                        byte[] newHeader = System.Text.Encoding.GetEncoding(@"Shift_JIS").GetBytes(newHeaderString);
+                        byte[] newHeader = Encoding.GetEncoding(@"Shift_JIS").GetBytes(newHeaderString);
                         _spPort.Write(newHeader, 0, newHeaderString.Length);
                     }
                     catch (Exception)
@@ -862,22 +856,22 @@ sealed class FirmwareUploader
                         {
                             Array.Clear(buffer, 0, buffer.Length);
                             _spPort.Read(buffer, 0, Math.Min(ret, buffer.Length));
-                            if (buffer.Contains(_Rb[0]))
+                            if (buffer.Contains(_ack[0]))
                             {
                                 result = false;
                                 break;
                             }
-                            else if (buffer.Contains(_Xb[0]))
+                            else if (buffer.Contains(_nak[0]))
                             {
                                 _form.SetStatus(Path.GetFileName(filelist[gi]) + @" の送出前に書き込みエラーのため中止しました。");
                                 goto END;   // !!
                             }
-                            else if (buffer.Contains(_ETXb[0]))
+                            else if (buffer.Contains(_can[0]))
                             {
                                 try
                                 {
-                                    _spPort.Write(_ETXb, 0, 1);
-                                    _spPort.Write(_Rb, 0, 1);	//  なしで異常時なので送る
+                                    _spPort.Write(_can, 0, 1);
+                                    _spPort.Write(_ack, 0, 1);	//  なしで異常時なので送る
                                 }
                                 catch
                                 {
@@ -930,9 +924,9 @@ sealed class FirmwareUploader
                         goto END;   // !!
                     }
                     int ln;
-                    if ((i == cntblockmax - 1) && (hit != 0))
+                    if ((i == cntblockmax - 1) && (tail != 0))
                     {
-                        ln = hit;
+                        ln = tail;
                     }
                     else
                     {
@@ -971,17 +965,17 @@ sealed class FirmwareUploader
                                 // next poll.
                                 Array.Clear(buffer, 0, buffer.Length);
                                 _spPort.Read(buffer, 0, 1);
-                                if (buffer.Contains(_Rb[0]))
+                                if (buffer.Contains(_ack[0]))
                                 {
                                     result = false;
                                     break;
                                 }
-                                else if (buffer.Contains(_ETXb[0]))
+                                else if (buffer.Contains(_can[0]))
                                 {
                                     try
                                     {
-                                        _spPort.Write(_ETXb, 0, 1);
-                                        _spPort.Write(_Rb, 0, 1);	//  なしで異常時なので送る
+                                        _spPort.Write(_can, 0, 1);
+                                        _spPort.Write(_ack, 0, 1);	//  なしで異常時なので送る
                                     }
                                     catch
                                     {
@@ -1024,30 +1018,30 @@ sealed class FirmwareUploader
                     {
                         if (progresscounter % 8 == 2)
                         {
-                            suddenflag = true;
+                            shouldReport = true;
                         }
                         else
                         {
-                            suddenflag = false;
+                            shouldReport = false;
                         }
                     }
                     else if (cntblockmax < 100)
                     {
                         if (progresscounter % 4 == 2)
                         {
-                            suddenflag = true;
+                            shouldReport = true;
                         }
                         else
                         {
-                            suddenflag = false;
+                            shouldReport = false;
                         }
                     }
                     else
                     {
-                        suddenflag = true;
+                        shouldReport = true;
                     }
                     // With the progress option off, the bar is updated after every block.
-                    if ((!GetShowProgress()) || (GetShowProgress() && suddenflag != false))
+                    if ((!IsReducedReporting()) || (IsReducedReporting() && shouldReport != false))
                     {
                         _form.SetProgress(100 * gi + progresscounter * 100 / (cntblockmax + 1));
                     }
