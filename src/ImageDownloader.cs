@@ -26,14 +26,14 @@ internal sealed class ImageDownloader
     private MainForm2 m_MainForm;
     private Thread m_FileTransferThread;
     private SerialConnection m_SerialPort;
-    private bool m_bFastSpeed;
+    private bool m_bReducedReporting;
     /// <summary>
     /// Protocol bytes: the worker sends 0x05 to poll and 0x06 to acknowledge each block, and it
     /// waits for 0x16 from the reader.
     /// </summary>
-    protected internal byte[] PollCommand = new byte[] { 0x05 };
-    protected internal byte[] AckCommand = new byte[] { 0x06 };
-    protected internal byte[] SyncCommand = new byte[] { 0x16 };
+    private byte[] PollCommand = new byte[] { 0x05 };
+    private byte[] AckCommand = new byte[] { 0x06 };
+    private byte[] SyncCommand = new byte[] { 0x16 };
     /// <summary>
     /// Also sets the driver read and write buffer sizes, so it must cover one whole block plus some
     /// slack.
@@ -60,15 +60,14 @@ internal sealed class ImageDownloader
     {
         return m_FileTransferThread != null && m_FileTransferThread.IsAlive;
     }
-    public bool IsThrottled()
+    public bool IsReducedReporting()
     {
-        // The name is kept as it is. True means the progress bar is updated only on some blocks,
-        // as set in the worker loop.
-        return m_bFastSpeed;
+        // True means the progress bar is updated only on some blocks, as set in the worker loop.
+        return m_bReducedReporting;
     }
-    public void SetThrottled(bool bVal)
+    public void SetReducedReporting(bool bVal)
     {
-        m_bFastSpeed = bVal;
+        m_bReducedReporting = bVal;
     }
     /// <summary>
     /// Returns at once; all serial work runs on the new thread. BlockSize must not be zero, because
@@ -103,9 +102,8 @@ internal sealed class ImageDownloader
             int i = 0;
             int nReceive_Num = 0;
             BinaryWriter wrFile = null;
-            // Sized to match m_MaxBufferSize. A block larger than this buffer would overflow the
-            // Read call below.
-            byte[] ReceBytes = new byte[8200];
+            // A block larger than this buffer would overflow the Read call below.
+            byte[] ReceBytes = new byte[m_MaxBufferSize];
             bool bFail = false;
             bool bShow = true;
             bool bAbort = false;
@@ -113,7 +111,7 @@ internal sealed class ImageDownloader
             string strMsg = string.Empty;
             // Waits here until the form reports highlighting, cycling four status texts every 300
             // ms so the user sees activity.
-            while (!(m_MainForm.IsHighlighting()))
+            while (!m_MainForm.IsHighlighting())
             {
                 if (IsStopRequested() == true)
                 {
@@ -275,13 +273,13 @@ internal sealed class ImageDownloader
                 // The raw image is staged in file.bin under the per-user data folder and deleted
                 // after decoding. A read-only copy left behind is cleared first so Delete does not
                 // throw.
-                string dir = SystemHelper.GetAppDataFolder() + @"\file.bin";
-                if (File.Exists(dir))
+                string strRawFile = SystemHelper.GetAppDataFolder() + @"\file.bin";
+                if (File.Exists(strRawFile))
                 {
-                    SystemHelper.SetReadOnly(dir, false);
-                    File.Delete(dir);
+                    SystemHelper.SetReadOnly(strRawFile, false);
+                    File.Delete(strRawFile);
                 }
-                wrFile = new BinaryWriter(File.Open(dir, FileMode.Create), Encoding.GetEncoding("Shift-JIS"));
+                wrFile = new BinaryWriter(File.Open(strRawFile, FileMode.Create), Encoding.GetEncoding("Shift-JIS"));
                 // Rounds up. For example, 153600 bytes in 4096-byte blocks gives 37 full blocks
                 // plus a partial one, so 38 in total.
                 var total = (int)(m_uFileSize / m_uBlockSize);
@@ -307,7 +305,7 @@ internal sealed class ImageDownloader
                             bAbort = true;
                             break;
                         }
-                        System.Threading.Thread.Sleep(1);
+                        Thread.Sleep(1);
                         try
                         {
                             bFail = false;
@@ -317,7 +315,7 @@ internal sealed class ImageDownloader
                             if (nReceive_Num >= Math.Min(m_uBlockSize, m_uFileSize - offset))
                             {
                                 //Read this block. 
-                                m_SerialPort.Read(ReceBytes, 0, (int)nReceive_Num);
+                                m_SerialPort.Read(ReceBytes, 0, nReceive_Num);
                                 break;
                             }
                             else
@@ -382,7 +380,7 @@ internal sealed class ImageDownloader
 
                         // Only a throttled worker skips updates. Otherwise every block moves the
                         // bar.
-                        if (!IsThrottled() || (IsThrottled() && bShow != false))
+                        if (!IsReducedReporting() || (IsReducedReporting() && bShow != false))
                             m_MainForm.SetProgressValue(i);
                     }
 
@@ -401,7 +399,7 @@ internal sealed class ImageDownloader
                 if (offset >= m_uFileSize)
                 {
                     m_MainForm.SetStatusText(Resources2.UPDATE_MSG_CHECK_IMAGE);
-                    BinaryReader readFile = new BinaryReader(File.Open(dir, FileMode.Open), Encoding.GetEncoding("Shift-JIS"));
+                    BinaryReader readFile = new BinaryReader(File.Open(strRawFile, FileMode.Open), Encoding.GetEncoding("Shift-JIS"));
 
                     try
                     {
@@ -439,7 +437,7 @@ internal sealed class ImageDownloader
                                 else
                                     iBlue = (iColor & 0x1F) << (0 + 3);
 
-                                bmp.SetPixel(form_x, form_y, System.Drawing.Color.FromArgb((int)iRed, (int)iGreen, (int)iBlue));
+                                bmp.SetPixel(form_x, form_y, Color.FromArgb(iRed, iGreen, iBlue));
                             }
                         }
 
@@ -450,9 +448,8 @@ internal sealed class ImageDownloader
                         // exist, nothing is saved.
                         for (int count = 0; count < 4; count++)
                         {
-                            DateTime t1 = DateTime.Now;
-                            string strImageName = t1.ToString("yyyyMMddHHmmss") + ".bmp";
-                            if ((File.Exists(m_strImageDirectory + strImageName)))
+                            string strImageName = DateTime.Now.ToString("yyyyMMddHHmmss") + ".bmp";
+                            if (File.Exists(m_strImageDirectory + strImageName))
                             {
                                 Thread.Sleep(300);
                                 continue;
@@ -473,7 +470,7 @@ internal sealed class ImageDownloader
                     }
                     finally
                     {
-                        if ((readFile != null))
+                        if (readFile != null)
                         {
                             try
                             {
@@ -489,7 +486,7 @@ internal sealed class ImageDownloader
                             }
                         }
                         // The staged file is always removed once decoding was attempted.
-                        File.Delete(dir);
+                        File.Delete(strRawFile);
                     }
                 }
             }

@@ -14,17 +14,16 @@ using System.Windows.Forms;
 public sealed class ImageUploader
 {
     /// <summary>
-    /// Single control bytes. E_ISH (0x01) starts the header, ENQ/SYN is the handshake, ACK/NAK/CAN
+    /// Single control bytes. E_SOH (0x01) starts the header, ENQ/SYN is the handshake, ACK/NAK/CAN
     /// are the replies.
     /// </summary>
-    private readonly byte[] E_SOH = new byte[1];
-    private readonly byte[] E_ISH = new byte[] { 0x01 };
+    private readonly byte[] E_SOH = new byte[] { 0x01 };
     private readonly byte[] E_ENQ = new byte[] { 0x05 };
     private readonly byte[] E_ACK = new byte[] { 0x06 };
     private readonly byte[] E_NAK = new byte[] { 0x15 };
     private readonly byte[] E_SYN = new byte[] { 0x16 };
     private readonly byte[] E_CAN = new byte[] { 0x18 };
-    private readonly byte[] E_DRE = new byte[] { 0xff };
+    private readonly byte[] E_FILL = new byte[] { 0xff };
     /// <summary>
     /// 8 KiB plus 8 bytes, which covers a block of up to 8192 bytes.
     /// </summary>
@@ -39,7 +38,7 @@ public sealed class ImageUploader
     bool m_bKeepFile;
     bool m_bPurge;
     bool m_bFontProgrammer;
-    bool m_bFastSpeed;
+    bool m_bReducedReporting;
 
     private Thread m_FileTransferThread;
     MainForm m_MainForm;
@@ -65,13 +64,13 @@ public sealed class ImageUploader
     {
         return m_FileTransferThread != null && m_FileTransferThread.IsAlive;
     }
-    public bool IsThrottled()
+    public bool IsReducedReporting()
     {
-        return m_bFastSpeed;
+        return m_bReducedReporting;
     }
-    public void SetThrottled(bool bVal)
+    public void SetReducedReporting(bool bVal)
     {
-        m_bFastSpeed = bVal;
+        m_bReducedReporting = bVal;
     }
 
     /// <summary>
@@ -112,10 +111,8 @@ public sealed class ImageUploader
     /// </summary>
     private string HeadFrame(string strTotalLength)
     {
-        string PacketHead = string.Empty;
-
         /* Send SOH */
-        PacketHead = Encoding.GetEncoding("Shift-JIS").GetString(E_ISH, 0, 1);
+        string PacketHead = Encoding.GetEncoding("Shift-JIS").GetString(E_SOH, 0, 1);
 
         /* Send file name */
         PacketHead += SystemHelper.TakeFirstBytes(m_strFileName, 11).PadRight(11, ' ');
@@ -132,9 +129,9 @@ public sealed class ImageUploader
         return PacketHead;
     }
 
-    public void SetPortName(string rename)
+    public void SetPortName(string portName)
     {
-        m_strPortName = rename;
+        m_strPortName = portName;
     }
 
     /// <summary>
@@ -279,7 +276,7 @@ public sealed class ImageUploader
                             if (nReceive_Num > 0)
                             {
                                 Array.Clear(ReceBytes, 0, ReceBytes.Length);
-                                m_SerialPort.Read(ReceBytes, 0, Math.Min((int)nReceive_Num, ReceBytes.Length));
+                                m_SerialPort.Read(ReceBytes, 0, Math.Min(nReceive_Num, ReceBytes.Length));
                                 // The reader's ENQ is answered with SYN after a 100 ms pause,
                                 // which ends the handshake.
                                 if (ReceBytes.Contains(E_ENQ[0]))
@@ -428,7 +425,7 @@ public sealed class ImageUploader
                         if (nReceive_Num > 0)
                         {
                             Array.Clear(ReceBytes, 0, ReceBytes.Length);
-                            m_SerialPort.Read(ReceBytes, 0, Math.Min((int)nReceive_Num, ReceBytes.Length));
+                            m_SerialPort.Read(ReceBytes, 0, Math.Min(nReceive_Num, ReceBytes.Length));
 
                             if (ReceBytes.Contains(E_ACK[0]))
                             {
@@ -497,7 +494,7 @@ public sealed class ImageUploader
 
                 int uSentSize;
                 if (iSeq == totalBlockNum - 1 && remainder != 0)
-                    uSentSize = (int)remainder;
+                    uSentSize = remainder;
                 else
                     uSentSize = (int)m_uBlockSize;
 
@@ -588,7 +585,7 @@ public sealed class ImageUploader
                 else
                     bShow = true;
 
-                if (!IsThrottled() || (IsThrottled() && bShow != false))
+                if (!IsReducedReporting() || (IsReducedReporting() && bShow != false))
                     m_MainForm.SetProgress(i);
             }
 

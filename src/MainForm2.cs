@@ -83,7 +83,7 @@ public sealed class MainForm2 : Form {
       mode64 = false;
     }
     transfer.SetReducedReporting(mode64);
-    downloader.SetThrottled(mode64);
+    downloader.SetReducedReporting(mode64);
 
     // フォームハンドル取得
     devNotify = IntPtr.Zero;
