@@ -420,15 +420,15 @@ public sealed class SerialFileTransfer
 
             // This is the number of blocks rounded up, with the last block carrying the remainder.
             // With 1000 bytes and a block size of 256, tail is 232 and blockCount is 4.
-            int tail = (int)(fileLength % (long)blockSize);
+            int tail = (int)(fileLength % blockSize);
             int blockCount = 0;
             if (tail == 0)
             {
-                blockCount = (int)(fileLength / (long)blockSize);
+                blockCount = (int)(fileLength / blockSize);
             }
             else
             {
-                blockCount = (int)(fileLength / (long)blockSize) + 1;
+                blockCount = (int)(fileLength / blockSize) + 1;
             }
 
             // The header counts as one progress step, so the range is blockCount + 1.
@@ -480,7 +480,7 @@ public sealed class SerialFileTransfer
                 }
                 form.SetStatusText(statusText);
 
-                Thread.Sleep((int)0x012c);
+                Thread.Sleep(0x012c);
             }
 
             try
@@ -541,7 +541,7 @@ public sealed class SerialFileTransfer
                             return;
                         }
 
-                        Thread.Sleep((int)0x64);
+                        Thread.Sleep(0x64);
 
                         try
                         {
@@ -557,7 +557,7 @@ public sealed class SerialFileTransfer
                                     {
                                         timedOut = false;
 
-                                        Thread.Sleep((int)0x64);
+                                        Thread.Sleep(0x64);
 
                                         connection.Write(syn, 0x00, 0x01);
                                     }
@@ -582,7 +582,7 @@ public sealed class SerialFileTransfer
                                     }
 
                                     form.SetStatusText(StringDecoder.DecodeString(898559011));
-                                    Thread.Sleep((int)0x01F4);
+                                    Thread.Sleep(0x01F4);
 
                                     return;
                                 }
@@ -692,14 +692,14 @@ public sealed class SerialFileTransfer
                 timedOut = false;
                 // Up to 300 polls of 10 ms, about 3 s, are allowed for the device to ACK or NAK
                 // the header. NAK means the header was rejected and the send stops.
-                for (int attempt = 0; attempt < (int)0x012c; attempt++)
+                for (int attempt = 0; attempt < 0x012c; attempt++)
                 {
                     if (IsCancelRequested())
                     {
                         return;
                     }
 
-                    Thread.Sleep((int)0x0a);
+                    Thread.Sleep(0x0a);
 
                     try
                     {
@@ -732,7 +732,7 @@ public sealed class SerialFileTransfer
                                 }
 
                                 form.SetStatusText(StringDecoder.DecodeString(898559011));
-                                Thread.Sleep((int)0x01F4);
+                                Thread.Sleep(0x01F4);
 
                                 return;
                             }
@@ -773,7 +773,7 @@ public sealed class SerialFileTransfer
                 // The image is reopened for reading only after the header is accepted, and it is
                 // read in the same block sizes used to compute blockCount.
                 reader = new BinaryReader(File.Open(filePath, FileMode.Open), Encoding.GetEncoding(StringDecoder.DecodeString(898557700)));
-                Thread.Sleep((int)0x64);
+                Thread.Sleep(0x64);
 
                 for (int blockIndex = 0; blockIndex < blockCount; blockIndex++)
                 {
@@ -806,7 +806,7 @@ public sealed class SerialFileTransfer
                     timedOut = false;
                     // Each block must be ACKed within 3000 polls of about 1 ms. Only one byte is
                     // read per poll, so extra bytes stay queued for the next block's wait.
-                    for (int attempt = 0; attempt < (int)0x0bb8; attempt++)
+                    for (int attempt = 0; attempt < 0x0bb8; attempt++)
                     {
                         if (IsCancelRequested())
                         {
@@ -839,7 +839,7 @@ public sealed class SerialFileTransfer
                                     }
 
                                     form.SetStatusText(StringDecoder.DecodeString(898559011));
-                                    Thread.Sleep((int)0x01F4);
+                                    Thread.Sleep(0x01F4);
 
                                     return;
                                 }
@@ -939,7 +939,7 @@ public sealed class SerialFileTransfer
                 }
                 else
                 {
-                    Thread.Sleep((int)0x01f4);
+                    Thread.Sleep(0x01f4);
                 }
                 
                 form.SetStatusText(StringDecoder.DecodeString(898557297));
@@ -1026,8 +1026,8 @@ public sealed class SerialFileTransfer
         try
         {
             string fileTemp = SystemHelper.GetAppDataFolder() + StringDecoder.DecodeString(898556598) + Path.GetFileNameWithoutExtension(filePath) + StringDecoder.DecodeString(898559203);
-            long filelengthch = 0;
-            long filelengthbg = 0;
+            long fileLength = 0;
+            long receivedLength = 0;
             int piececount = 0;
             int i = 0;
 
@@ -1035,9 +1035,9 @@ public sealed class SerialFileTransfer
             FileStream fsread = null;
             int dataread = 0;
             byte[] rdbuffer = new byte[BufferSize];
-            bool hichar = false;
-            bool first = true;
-            bool success = true;
+            bool timedOut = false;
+            bool headerValid = true;
+            bool shouldReport = true;
 
             SystemHelper.SetReadOnly(fileTemp, false);
 
@@ -1045,8 +1045,8 @@ public sealed class SerialFileTransfer
             File.Delete(fileTemp);
 
             // set message
-            int i2 = 0;
-            string icon = string.Empty;
+            int spinnerStep = 0;
+            string statusText = string.Empty;
             while (!form.IsHighlighting())
             {
                 if (IsCancelRequested())
@@ -1054,29 +1054,29 @@ public sealed class SerialFileTransfer
                     return;
                 }
 
-                if ((++i2) >= 4)
+                if ((++spinnerStep) >= 4)
                 {
-                    i2 = 0;
+                    spinnerStep = 0;
                 }
 
-                int i3 = i2 % 4;
-                switch (i3)
+                int spinnerIndex = spinnerStep % 4;
+                switch (spinnerIndex)
                 {
                     case 0x00:
-                        icon = StringDecoder.DecodeString(898557920);
+                        statusText = StringDecoder.DecodeString(898557920);
                         break;
                     case 0x01:
-                        icon = StringDecoder.DecodeString(898557905);
+                        statusText = StringDecoder.DecodeString(898557905);
                         break;
                     case 0x02:
-                        icon = StringDecoder.DecodeString(898557892);
+                        statusText = StringDecoder.DecodeString(898557892);
                         break;
                     case 0x03:
-                        icon = StringDecoder.DecodeString(898557865);
+                        statusText = StringDecoder.DecodeString(898557865);
                         break;
                 }
 
-                form.SetStatusText(icon);
+                form.SetStatusText(statusText);
 
                 Thread.Sleep(0x012c);
             }
@@ -1107,8 +1107,8 @@ public sealed class SerialFileTransfer
                     // Unlike the send side, any existing connection was closed above, so a new
                     // port is always opened here even when keepPortOpen is set.
                     connection = new SerialConnection(new PortSettings(portName, 115200, 8, StopBits.One, Parity.None, false, false, BufferSize, BufferSize));
-                    connection.SetReadTimeout((int)0x03e8);
-                    connection.SetWriteTimeout((int)0x03e8);
+                    connection.SetReadTimeout(0x03e8);
+                    connection.SetWriteTimeout(0x03e8);
                 }
                 catch (UnauthorizedAccessException)
                 {
@@ -1116,10 +1116,10 @@ public sealed class SerialFileTransfer
                     return;
                 }
 
-                hichar = false;
+                timedOut = false;
                 // Sends ENQ and waits 100 ms for the device to answer SYN. Without keepPortOpen
                 // this gives up after 1200 tries, about 2 minutes.
-                for (int i1 = 0; i1 < (keepPortOpen ? int.MaxValue : 0x04b0); i1++)
+                for (int attempt = 0; attempt < (keepPortOpen ? int.MaxValue : 0x04b0); attempt++)
                 {
                     if (IsCancelRequested())
                     {
@@ -1128,12 +1128,12 @@ public sealed class SerialFileTransfer
 
                     try
                     {
-                        hichar = false;
+                        timedOut = false;
                         connection.Write(enq, 0x00, 0x01);
                     }
                     catch (TimeoutException)
                     {
-                        hichar = true;
+                        timedOut = true;
                         continue;
                     }
                     catch
@@ -1154,7 +1154,7 @@ public sealed class SerialFileTransfer
 
                     try
                     {
-                        hichar = false;
+                        timedOut = false;
                         dataread = connection.BytesToRead();
                         if (dataread > 0)
                         {
@@ -1177,7 +1177,7 @@ public sealed class SerialFileTransfer
                                 }
 
                                 form.SetStatusText(StringDecoder.DecodeString(898559011));
-                                Thread.Sleep((int)0x01F4);
+                                Thread.Sleep(0x01F4);
 
                                 return;
                             }
@@ -1187,7 +1187,7 @@ public sealed class SerialFileTransfer
                     }
                     catch (TimeoutException)
                     {
-                        hichar = true;
+                        timedOut = true;
                         continue;
                     }
                     catch
@@ -1199,13 +1199,13 @@ public sealed class SerialFileTransfer
                     {
                         if (dataread == 0)
                         {
-                            hichar = true;
+                            timedOut = true;
                         }
                     }
 
                 }
 
-                if (hichar)
+                if (timedOut)
                 {
                     form.SetStatusText(StringDecoder.DecodeString(898557755));
                     return;
@@ -1213,11 +1213,11 @@ public sealed class SerialFileTransfer
 
                 form.SetStatusText(StringDecoder.DecodeString(898557742));
 
-                hichar = false;
+                timedOut = false;
                 dataread = 0x00;
                 // The header counts as arrived only once at least 34 bytes are queued, matching
                 // the 0x22 bytes written by the sender, within 30 polls of 100 ms.
-                for (int i1 = 0; i1 < 0x1e; i1++)
+                for (int attempt = 0; attempt < 0x1e; attempt++)
                 {
                     if (IsCancelRequested())
                     {
@@ -1227,11 +1227,11 @@ public sealed class SerialFileTransfer
                     }
 
                     dataread = 0x00;
-                    Thread.Sleep((int)0x64);
+                    Thread.Sleep(0x64);
 
                     try
                     {
-                        hichar = false;
+                        timedOut = false;
                         dataread = connection.BytesToRead();
                         if (dataread >= 0x22)
                         {
@@ -1240,12 +1240,12 @@ public sealed class SerialFileTransfer
                         }
                         else
                         {
-                            hichar = true;
+                            timedOut = true;
                         }
                     }
                     catch (TimeoutException)
                     {
-                        hichar = true;
+                        timedOut = true;
                         continue;
                     }
                     catch
@@ -1255,7 +1255,7 @@ public sealed class SerialFileTransfer
                     }
                 }
 
-                if (hichar)
+                if (timedOut)
                 {
                     form.SetStatusText(StringDecoder.DecodeString(898557755));
                     return;
@@ -1264,29 +1264,29 @@ public sealed class SerialFileTransfer
                 {
                     // The buffer is decoded as a whole, so stale bytes past the header do not
                     // affect the fixed offsets read here.
-                    string rd = Encoding.GetEncoding(StringDecoder.DecodeString(898557700)).GetString(rdbuffer);
-                    filelengthch = Convert.ToInt64(SystemHelper.SubstringBytes(rd, 21, 10), 16);
-                    blockSize = Convert.ToUInt32(SystemHelper.SubstringBytes(rd, 31, 4), 16);
+                    string headerText = Encoding.GetEncoding(StringDecoder.DecodeString(898557700)).GetString(rdbuffer);
+                    fileLength = Convert.ToInt64(SystemHelper.SubstringBytes(headerText, 21, 10), 16);
+                    blockSize = Convert.ToUInt32(SystemHelper.SubstringBytes(headerText, 31, 4), 16);
 
                     // A block must fit in the 8200-byte receive buffer, so zero or anything over
                     // 0x2000 is answered with NAK.
                     if (blockSize == 0 || blockSize > 0x2000)
                     {
-                        first = false;
+                        headerValid = false;
                     }
 
-                    int sectail = 0;
+                    int tail = 0;
                     long pieces = 0;
-                    if (first)
+                    if (headerValid)
                     {
                         // Block count is computed as on the send side. A length of 1000 with a
                         // block size of 256 gives 4 pieces with a tail of 232. A count that would
                         // not fit in int is refused as well.
-                        sectail = (int)(filelengthch % (long)blockSize);
-                        pieces = (sectail == 0) ? (filelengthch / (long)blockSize) : (filelengthch / (long)blockSize) + 1;
+                        tail = (int)(fileLength % blockSize);
+                        pieces = (tail == 0) ? (fileLength / blockSize) : (fileLength / blockSize) + 1;
                         if (pieces >= int.MaxValue)
                         {
-                            first = false;
+                            headerValid = false;
                             pieces = 0;
                         }
                     }
@@ -1294,7 +1294,7 @@ public sealed class SerialFileTransfer
 
                     try
                     {
-                        if (first)
+                        if (headerValid)
                         {
                             connection.Write(ack, 0x00, 0x01);
                         }
@@ -1309,7 +1309,7 @@ public sealed class SerialFileTransfer
                         return;
                     }
 
-                    if (!first)
+                    if (!headerValid)
                     {
                         form.SetStatusText(StringDecoder.DecodeString(898557770));
                         return;
@@ -1331,7 +1331,7 @@ public sealed class SerialFileTransfer
 
                     fswrite = new BinaryWriter(File.Open(fileTemp, FileMode.Create), Encoding.GetEncoding(StringDecoder.DecodeString(898557700)));
 
-                    for (int j1 = 0; j1 < piececount; j1++)
+                    for (int blockIndex = 0; blockIndex < piececount; blockIndex++)
                     {
                         if (IsCancelRequested())
                         {
@@ -1340,22 +1340,22 @@ public sealed class SerialFileTransfer
                             return;
                         }
 
-                        int pl;
-                        if (j1 == piececount - 1 && sectail != 0)
+                        int length;
+                        if (blockIndex == piececount - 1 && tail != 0)
                         {
-                            pl = sectail;
+                            length = tail;
                         }
                         else
                         {
-                            pl = (int)blockSize;
+                            length = (int)blockSize;
                         }
 
-                        hichar = false;
+                        timedOut = false;
                         dataread = 0x00;
                         // Waits up to 1000 polls with keepPortOpen, or 500 without, each about 1
                         // ms, until a full block is queued. Everything queued is then read, so
                         // bytes beyond the block are also written to the file.
-                        for (int i1 = 0; i1 < (keepPortOpen ? 0x03e8 : 0x01f4); i1++)
+                        for (int attempt = 0; attempt < (keepPortOpen ? 0x03e8 : 0x01f4); attempt++)
                         {
                             if (IsCancelRequested())
                             {
@@ -1366,21 +1366,21 @@ public sealed class SerialFileTransfer
 
                             try
                             {
-                                hichar = false;
+                                timedOut = false;
                                 dataread = connection.BytesToRead();
-                                if (dataread >= pl)
+                                if (dataread >= length)
                                 {
                                     connection.Read(rdbuffer, 0x00, dataread);
                                     break;
                                 }
                                 else
                                 {
-                                    hichar = true;
+                                    timedOut = true;
                                 }
                             }
                             catch (TimeoutException)
                             {
-                                hichar = true;
+                                timedOut = true;
                                 continue;
                             }
                             catch
@@ -1390,7 +1390,7 @@ public sealed class SerialFileTransfer
                             }
                         }
 
-                        if (hichar)
+                        if (timedOut)
                         {
                             form.SetStatusText(StringDecoder.DecodeString(898557755));
                             return;
@@ -1400,12 +1400,12 @@ public sealed class SerialFileTransfer
                         // once the data is stored.
                         fswrite.Write(rdbuffer, 0x00, dataread);
                         fswrite.Flush();
-                        filelengthbg += dataread;
+                        receivedLength += dataread;
 
                         try
                         {
 
-                            hichar = false;
+                            timedOut = false;
                             connection.Write(ack, 0x00, 0x01);
                         }
                         catch
@@ -1419,18 +1419,18 @@ public sealed class SerialFileTransfer
 
                         if (piececount < 0x1e)
                         {
-                            success = ((i % 0x08) == 0x02);
+                            shouldReport = ((i % 0x08) == 0x02);
                         }
                         else if (piececount < 0x64)
                         {
-                            success = ((i % 0x04) == 0x02);
+                            shouldReport = ((i % 0x04) == 0x02);
                         }
                         else
                         {
-                            success = true;
+                            shouldReport = true;
                         }
 
-                        if (!IsReducedReporting() || (IsReducedReporting() && success != false))
+                        if (!IsReducedReporting() || (IsReducedReporting() && shouldReport != false))
                         {
                             form.SetProgressValue(i);
                         }
@@ -1438,7 +1438,7 @@ public sealed class SerialFileTransfer
 
                         // Stops as soon as the byte total reaches the announced length, even if
                         // fewer pieces than piececount were handled.
-                        if (filelengthbg >= filelengthch)
+                        if (receivedLength >= fileLength)
                         {
                             break;
                         }
@@ -1448,23 +1448,23 @@ public sealed class SerialFileTransfer
                     fswrite.Close();
                     fswrite = null;
 
-                    hichar = false;
+                    timedOut = false;
                     dataread = 0x00;
                     // After the last block, up to 30 polls of 10 ms wait for at least 16 bytes,
                     // the sender's MD5. These land at the start of rdbuffer for the comparison
                     // below.
-                    for (int i1 = 0; i1 < 0x1e; i1++)
+                    for (int attempt = 0; attempt < 0x1e; attempt++)
                     {
                         if (IsCancelRequested())
                         {
                             return;
                         }
 
-                        Thread.Sleep((int)0x0a);
+                        Thread.Sleep(0x0a);
 
                         try
                         {
-                            hichar = false;
+                            timedOut = false;
                             dataread = connection.BytesToRead();
                             if (dataread >= 0x10)
                             {
@@ -1475,7 +1475,7 @@ public sealed class SerialFileTransfer
                         }
                         catch (TimeoutException)
                         {
-                            hichar = true;
+                            timedOut = true;
                             continue;
                         }
                         catch
@@ -1487,13 +1487,13 @@ public sealed class SerialFileTransfer
                         {
                             if (dataread < 0x10)
                             {
-                                hichar = true;
+                                timedOut = true;
                             }
                         }
 
                     }
 
-                    if (hichar)
+                    if (timedOut)
                     {
                         form.SetStatusText(StringDecoder.DecodeString(898557755));
                         return;
@@ -1521,28 +1521,28 @@ public sealed class SerialFileTransfer
                     }
                     else
                     {
-                        Thread.Sleep((int)0x01f4);
+                        Thread.Sleep(0x01f4);
                     }
 
                     MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
                     fsread = new FileStream(fileTemp, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    byte[] rehash = md5.ComputeHash(fsread);
+                    byte[] hash = md5.ComputeHash(fsread);
                     fsread.Close();
                     fsread = null;
-                    bool ishash = true;
+                    bool hashMatches = true;
 
                     // Only the first 16 bytes are compared, the MD5 length. A mismatch leaves the
                     // temp file and the target untouched.
                     for (int h = 0; h < 0x10; h++)
                     {
-                        if (rehash[h] != rdbuffer[h])
+                        if (hash[h] != rdbuffer[h])
                         {
-                            ishash = false;
+                            hashMatches = false;
                             break;
                         }
                     }
 
-                    if (!ishash)
+                    if (!hashMatches)
                     {
                         form.SetStatusText(StringDecoder.DecodeString(898561009));
                         return;
