@@ -15,10 +15,10 @@ public sealed class MainForm2 : Form {
   private const int DBT_DEVTYP_DEVICEINTERFACE = 5;
 
   private XmlSettingsStore init;
-  private bool mode64;                  // Windows Vista以降の場合true、それ以外はfalse。
+  private bool vistaOrLater;            // Windows Vista以降の場合true、それ以外はfalse。
   private IntPtr devNotify = IntPtr.Zero;
   private IntPtr formHandle;
-  private string[] prcList;             // デバイスリスト（描画時に必要になるため保持しておく）
+  private string[] connectedDevices;    // デバイスリスト（描画時に必要になるため保持しておく）
   private bool highlighting;
   private int updateMode = 0;           // 2：差分ファイル更新, 3：フルクリーン更新
   private uint imageWidth;
@@ -36,7 +36,7 @@ public sealed class MainForm2 : Form {
   private ProgressBar progressBar;
   private ToolTip ToolTip1;
   private Label lblStatus;
-  private Label lblUnused;
+  private Label lblConnected;
   private CheckBox chkPatchBackup;
   private DropDownAdjustingComboBox cmbEepSize;
   private Label lblCacheSize;
@@ -46,7 +46,7 @@ public sealed class MainForm2 : Form {
   private Label lblExceptions;
   private CheckBox chkFileSel;
   private TextBox txtUpdatePath;
-  private CheckBox chkForced;
+  private CheckBox chkTimestamp;
   private SerialFileTransfer transfer = new SerialFileTransfer();
   private ImageDownloader downloader = new ImageDownloader();
   private readonly PortInfo[] modeList = new PortInfo[] {
@@ -78,12 +78,12 @@ public sealed class MainForm2 : Form {
 
     // Windows Vista以降かどうかを判定する
     if(Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6) {
-      mode64 = true;
+      vistaOrLater = true;
     } else {
-      mode64 = false;
+      vistaOrLater = false;
     }
-    transfer.SetReducedReporting(mode64);
-    downloader.SetReducedReporting(mode64);
+    transfer.SetReducedReporting(vistaOrLater);
+    downloader.SetReducedReporting(vistaOrLater);
 
     // フォームハンドル取得
     devNotify = IntPtr.Zero;
@@ -95,10 +95,10 @@ public sealed class MainForm2 : Form {
     RegisterUsbDeviceNotification();
 
     // デバイス書き込み対象のドロップダウンリスト
-    prcList = SystemHelper.ReadRegistryValues();
+    connectedDevices = SystemHelper.ReadRegistryValues();
     // Always lists 256 port entries, labelled from 1 to 256, so a saved port index must lie
     // between 0 and 255. Which ports are really connected is shown only when each item is drawn,
-    // using prcList.
+    // using connectedDevices.
     for(int i = 0; i < 256; i++) {
       cmbDevList.Items.Add(StringDecoder.DecodeString(898556818) + (i + 1).ToString());
     }
@@ -132,31 +132,31 @@ public sealed class MainForm2 : Form {
     // ゲーム選択
     // ※インデックスが保存されている場合、リストと一致するか比較し、
     // 一致しない場合はデフォルト値(0番目)に上書きする。
-    if(init.GetRetries() < 0 || cmbGameList.Items.Count <= init.GetRetries()) {
-      init.SetRetries(0);
+    if(init.GetModeListIndex() < 0 || cmbGameList.Items.Count <= init.GetModeListIndex()) {
+      init.SetModeListIndex(0);
     }
     if(init.GetPort() < 0 || cmbDevList.Items.Count <= init.GetPort()) {
       init.SetPort(0);
     }
-    cmbGameList.SelectedIndex = init.GetRetries();
+    cmbGameList.SelectedIndex = init.GetModeListIndex();
     cmbDevList.SelectedIndex = init.GetPort();
 
     updateMode = init.GetMode();
     // txtUpdatePath is laid exactly over cmbUpdatePath. chkFileSel_CheckedChanged shows only one
     // of the two at a time.
     txtUpdatePath.Location = new Point(cmbUpdatePath.Location.X, cmbUpdatePath.Location.Y);
-    txtUpdatePath.Text = init.GetFilter();
+    txtUpdatePath.Text = init.GetFolder();
     txtUpdatePath.Hide();
     chkFileSel.Checked = false;
 
     // 更新モードに応じてコントロールの表示を切り替える
     if(updateMode == 3) {
       // An out-of-range saved size index is clamped to the last entry (index 3) instead of 0.
-      if(init.GetTimeout() >= cmbEepSize.Items.Count || init.GetTimeout() < 0) {
-        init.SetTimeout(cmbEepSize.Items.Count - 1);
+      if(init.GetWriteSizeIndex() >= cmbEepSize.Items.Count || init.GetWriteSizeIndex() < 0) {
+        init.SetWriteSizeIndex(cmbEepSize.Items.Count - 1);
       }
-      cmbEepSize.SelectedIndex = init.GetTimeout();
-      if(init.GetLevel() == 0) {
+      cmbEepSize.SelectedIndex = init.GetWriteSizeIndex();
+      if(init.GetWriteMethod() == 0) {
         rdoChunk.Checked = true;
         rdoFile.Checked = false;
         chkPatchBackup.Enabled = true;
@@ -165,11 +165,11 @@ public sealed class MainForm2 : Form {
         rdoFile.Checked = true;
         chkPatchBackup.Enabled = false;
       }
-      chkPatchBackup.Checked = init.IsEnabled();
-      lblExceptions.Visible = init.IsEnabled();
-      cmbGameList.Visible = init.IsEnabled();
-      chkForced.Checked = init.IsSilent();
-      txtUpdatePath.Text = init.GetFilter();
+      chkPatchBackup.Checked = init.IsSendWithHeader();
+      lblExceptions.Visible = init.IsSendWithHeader();
+      cmbGameList.Visible = init.IsSendWithHeader();
+      chkTimestamp.Checked = init.IsTimestamp();
+      txtUpdatePath.Text = init.GetFolder();
       if(txtUpdatePath.TextLength == 0) {
         txtUpdatePath.Text = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + StringDecoder.DecodeString(898556598);
         ToolTip1.SetToolTip(txtUpdatePath, txtUpdatePath.Text);
@@ -187,9 +187,9 @@ public sealed class MainForm2 : Form {
       grpWriting.Visible = false;
       chkPatchBackup.Checked = false;
       chkPatchBackup.Visible = false;
-      chkForced.Checked = false;
-      chkForced.Visible = false;
-      txtUpdatePath.Text = init.GetFilter();
+      chkTimestamp.Checked = false;
+      chkTimestamp.Visible = false;
+      txtUpdatePath.Text = init.GetFolder();
       if(txtUpdatePath.TextLength == 0) {
         txtUpdatePath.Text = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + StringDecoder.DecodeString(898556598);
       }
@@ -207,8 +207,8 @@ public sealed class MainForm2 : Form {
       grpWriting.Visible = false;
       chkPatchBackup.Checked = false;
       chkPatchBackup.Visible = false;
-      chkForced.Checked = false;
-      chkForced.Visible = false;
+      chkTimestamp.Checked = false;
+      chkTimestamp.Visible = false;
 
       // フォームを上詰め
       lblStatus.Top -= 58;
@@ -269,18 +269,18 @@ public sealed class MainForm2 : Form {
     for(int i = 0; i < cmbUpdatePath.Items.Count; i++) {
       init.Items.Add(cmbUpdatePath.Items[i].ToString());
     }
-    init.SetRetries(cmbGameList.SelectedIndex);
-    init.SetTimeout(cmbEepSize.SelectedIndex);
+    init.SetModeListIndex(cmbGameList.SelectedIndex);
+    init.SetWriteSizeIndex(cmbEepSize.SelectedIndex);
     init.SetPort(cmbDevList.SelectedIndex);
-    init.SetLevel(rdoChunk.Checked ? 0 : 1);
-    init.SetEnabled(chkPatchBackup.Checked);
-    init.SetSilent(chkForced.Checked);
+    init.SetWriteMethod(rdoChunk.Checked ? 0 : 1);
+    init.SetSendWithHeader(chkPatchBackup.Checked);
+    init.SetTimestamp(chkTimestamp.Checked);
 
     // ※通常モードでは書き込み先のフォルダパスは保存しない。
     if(updateMode == 2 || updateMode == 3) {
-      init.SetFilter(txtUpdatePath.Text);
+      init.SetFolder(txtUpdatePath.Text);
     } else {
-      init.SetFilter(string.Empty);
+      init.SetFolder(string.Empty);
     }
     init.Save();
   }
@@ -299,7 +299,7 @@ public sealed class MainForm2 : Form {
       if(wparam.ToInt32() == DBT_DEVICEARRIVAL) {
         string usbName = DBT2Device(m.LParam);
         if(usbName.Length > 0) {
-          prcList = SystemHelper.ReadRegistryValues();
+          connectedDevices = SystemHelper.ReadRegistryValues();
           cmbDevList.Refresh();
         }
       } else if(m.WParam.ToInt32() == DBT_DEVICEREMOVECOMPLETE) {
@@ -327,7 +327,7 @@ public sealed class MainForm2 : Form {
             SetStatusText(StringDecoder.DecodeString(898558914));
           }
 
-          prcList = SystemHelper.ReadRegistryValues();
+          connectedDevices = SystemHelper.ReadRegistryValues();
           cmbDevList.Refresh();
         }
       }
@@ -504,11 +504,11 @@ public sealed class MainForm2 : Form {
         MessageBox.Show(StringDecoder.DecodeString(898559912));
         return;
       }
-      // For image download the entry's Flags and Tag are used as image width and height.
+      // For image download the entry's ImageWidth and ImageHeight are used.
       // ShowReport reads the same pair for the viewer.
-      imageWidth = modeList[cmbGameList.SelectedIndex].Flags;
-      imageHeight = modeList[cmbGameList.SelectedIndex].Tag;
-      downloader.StartDownload(this, cmbDevList.Text, txtUpdatePath.Text, (uint)modeList[cmbGameList.SelectedIndex].Kind, modeList[cmbGameList.SelectedIndex].Size, imageWidth, imageHeight);
+      imageWidth = modeList[cmbGameList.SelectedIndex].ImageWidth;
+      imageHeight = modeList[cmbGameList.SelectedIndex].ImageHeight;
+      downloader.StartDownload(this, cmbDevList.Text, txtUpdatePath.Text, (uint)modeList[cmbGameList.SelectedIndex].CaptureBlockSize, modeList[cmbGameList.SelectedIndex].CaptureSize, imageWidth, imageHeight);
     } else {
       updatePath = string.Empty;
       bool confirmCreateFile = true;
@@ -542,12 +542,12 @@ public sealed class MainForm2 : Form {
         AddPathItem(updatePath);
         if(updateMode == 3) {
           if(chkPatchBackup.Checked) {
-            transfer.StartSendWithHeader(this, cmbDevList.Text, updatePath, modeList[cmbGameList.SelectedIndex].Path, modeList[cmbGameList.SelectedIndex].NameLength, System.Convert.ToUInt32(cmbEepSize.Text), SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkForced.Checked);
+            transfer.StartSendWithHeader(this, cmbDevList.Text, updatePath, modeList[cmbGameList.SelectedIndex].DeviceName, modeList[cmbGameList.SelectedIndex].StartAddress, System.Convert.ToUInt32(cmbEepSize.Text), SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkTimestamp.Checked);
           } else {
-            transfer.StartSend(this, cmbDevList.Text, updatePath, System.Convert.ToUInt32(cmbEepSize.Text), SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkForced.Checked);
+            transfer.StartSend(this, cmbDevList.Text, updatePath, System.Convert.ToUInt32(cmbEepSize.Text), SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkTimestamp.Checked);
           }
         } else {
-          transfer.StartSend(this, cmbDevList.Text, updatePath, modeList[cmbGameList.SelectedIndex].PathLength, SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkForced.Checked);
+          transfer.StartSend(this, cmbDevList.Text, updatePath, modeList[cmbGameList.SelectedIndex].BlockSize, SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkTimestamp.Checked);
         }
       } else {
         // For reading back, the parent folder must exist and the path must not be a folder. An
@@ -683,13 +683,13 @@ public sealed class MainForm2 : Form {
   // 書き込み方法切り替え時のコントロールの無効化
   //============================================================
   private void rdoChunk_CheckedChanged(object sender, EventArgs e) {
-    // Switching the writing method always clears the backup and forced check boxes, so neither
+    // Switching the writing method always clears the backup and timestamp check boxes, so neither
     // stays checked for a method that does not allow it.
     cmbEepSize.Enabled = rdoChunk.Checked;
     chkPatchBackup.Enabled = rdoChunk.Checked;
     chkPatchBackup.Checked = false;
-    chkForced.Enabled = rdoChunk.Checked;
-    chkForced.Checked = false;
+    chkTimestamp.Enabled = rdoChunk.Checked;
+    chkTimestamp.Checked = false;
   }
 
   //=========================================================
@@ -710,8 +710,8 @@ public sealed class MainForm2 : Form {
     chkPatchBackup.Enabled = !chkFileSel.Checked;
     lblExceptions.Visible = chkFileSel.Checked;
     cmbGameList.Visible = chkFileSel.Checked;
-    chkForced.Checked = false;
-    chkForced.Enabled = !chkFileSel.Checked;
+    chkTimestamp.Checked = false;
+    chkTimestamp.Enabled = !chkFileSel.Checked;
 
     // フォルダ選択モード
     if(chkFileSel.Checked) {
@@ -800,8 +800,8 @@ public sealed class MainForm2 : Form {
           chkPatchBackup.Enabled = !isCommand;
         }
       }
-      if(chkForced.Visible) {
-        chkForced.Enabled = !isCommand;
+      if(chkTimestamp.Visible) {
+        chkTimestamp.Enabled = !isCommand;
       }
       // Every busy-state change resets the bar to 0..100 at position 0.
       SetProgressRange(0, 100);
@@ -818,8 +818,8 @@ public sealed class MainForm2 : Form {
       // The viewer takes its size from the current device-type selection and its folder from
       // txtUpdatePath at the time of the report.
       ImageViewerForm viewer = new ImageViewerForm();
-      viewer.SetImageSize(modeList[cmbGameList.SelectedIndex].Flags,
-        modeList[cmbGameList.SelectedIndex].Tag);
+      viewer.SetImageSize(modeList[cmbGameList.SelectedIndex].ImageWidth,
+        modeList[cmbGameList.SelectedIndex].ImageHeight);
       viewer.LoadImage(txtUpdatePath.Text, msg);
       viewer.Show();
     }
@@ -847,15 +847,15 @@ public sealed class MainForm2 : Form {
     ComboBox combo = (ComboBox)sender;
     // highlighting reflects the last item drawn, not the selected one. IsHighlighting is therefore
     // only meaningful right after the selected item has been painted.
-    if(prcList.Length >= 0 &&
-        prcList.Contains(combo.Items[e.Index].ToString())) {
+    if(connectedDevices.Length >= 0 &&
+        connectedDevices.Contains(combo.Items[e.Index].ToString())) {
 
       // 接続中のデバイス一覧にある場合
       highlighting = true;
       if((e.State & DrawItemState.Disabled) == 0) {
         e.DrawBackground();
       }
-      lblUnused.Text = StringDecoder.DecodeString(898559687);
+      lblConnected.Text = StringDecoder.DecodeString(898559687);
       using(SolidBrush brush = new SolidBrush(e.ForeColor)) {
         e.Graphics.DrawString(combo.Items[e.Index].ToString(), this.Font, brush,
           e.Bounds.X, e.Bounds.Y);
@@ -872,7 +872,7 @@ public sealed class MainForm2 : Form {
           e.Graphics.FillRectangle(brush, e.Bounds);
         }
       }
-      lblUnused.Text = string.Empty;
+      lblConnected.Text = string.Empty;
       using(SolidBrush brush = new SolidBrush(Color.MidnightBlue)) {
         e.Graphics.DrawString(combo.Items[e.Index].ToString(), this.Font, brush,
           e.Bounds.X, e.Bounds.Y);
@@ -900,8 +900,9 @@ public sealed class MainForm2 : Form {
   //============================================================
   private void cmbGameList_SelectedIndexChanged(object sender, EventArgs e) {
     if(updateMode == 3 || updateMode == 2) {
-      // Entries with a negative Kind cannot use folder mode, so it is forced off and locked.
-      if(modeList[cmbGameList.SelectedIndex].Kind < 0) {
+      // Entries with a negative CaptureBlockSize cannot use folder mode, so it is forced off and
+      // locked.
+      if(modeList[cmbGameList.SelectedIndex].CaptureBlockSize < 0) {
         chkFileSel.Checked = false;
         chkFileSel.Enabled = false;
         return;
@@ -932,7 +933,7 @@ public sealed class MainForm2 : Form {
     this.progressBar = new ProgressBar();
     this.ToolTip1 = new ToolTip(this.components);
     this.lblStatus = new Label();
-    this.lblUnused = new Label();
+    this.lblConnected = new Label();
     this.chkPatchBackup = new CheckBox();
     this.cmbEepSize = new DropDownAdjustingComboBox();
     this.lblCacheSize = new Label();
@@ -942,7 +943,7 @@ public sealed class MainForm2 : Form {
     this.lblExceptions = new Label();
     this.chkFileSel = new CheckBox();
     this.txtUpdatePath = new TextBox();
-    this.chkForced = new CheckBox();
+    this.chkTimestamp = new CheckBox();
     this.grpWriting.SuspendLayout();
     this.SuspendLayout();
     //
@@ -1068,13 +1069,13 @@ public sealed class MainForm2 : Form {
     this.lblStatus.TabIndex = 15;
     this.lblStatus.TextAlign = ContentAlignment.MiddleLeft;
     //
-    // lblUnused
+    // lblConnected
     //
-    this.lblUnused.Location = new Point(161, 45);
-    this.lblUnused.Name = StringDecoder.DecodeString(898559542);
-    this.lblUnused.Size = new Size(60, 17);
-    this.lblUnused.TabIndex = 12;
-    this.lblUnused.TextAlign = ContentAlignment.MiddleLeft;
+    this.lblConnected.Location = new Point(161, 45);
+    this.lblConnected.Name = StringDecoder.DecodeString(898559542);
+    this.lblConnected.Size = new Size(60, 17);
+    this.lblConnected.TabIndex = 12;
+    this.lblConnected.TextAlign = ContentAlignment.MiddleLeft;
     //
     // chkPatchBackup
     //
@@ -1179,15 +1180,15 @@ public sealed class MainForm2 : Form {
     this.txtUpdatePath.Size = new Size(277, 19);
     this.txtUpdatePath.TabIndex = 4;
     //
-    // chkForced
+    // chkTimestamp
     //
-    this.chkForced.AutoSize = true;
-    this.chkForced.Location = new Point(138, 103);
-    this.chkForced.Name = StringDecoder.DecodeString(898559364);
-    this.chkForced.Size = new Size(72, 16);
-    this.chkForced.TabIndex = 16;
-    this.chkForced.Text = StringDecoder.DecodeString(898559351);
-    this.chkForced.UseVisualStyleBackColor = true;
+    this.chkTimestamp.AutoSize = true;
+    this.chkTimestamp.Location = new Point(138, 103);
+    this.chkTimestamp.Name = StringDecoder.DecodeString(898559364);
+    this.chkTimestamp.Size = new Size(72, 16);
+    this.chkTimestamp.TabIndex = 16;
+    this.chkTimestamp.Text = StringDecoder.DecodeString(898559351);
+    this.chkTimestamp.UseVisualStyleBackColor = true;
     //
     // MainForm2
     //
@@ -1195,7 +1196,7 @@ public sealed class MainForm2 : Form {
     this.AutoScaleDimensions = new SizeF(6F, 12F);
     this.AutoScaleMode = AutoScaleMode.Font;
     this.ClientSize = new Size(422, 229);
-    this.Controls.Add(this.chkForced);
+    this.Controls.Add(this.chkTimestamp);
     this.Controls.Add(this.txtUpdatePath);
     this.Controls.Add(this.chkFileSel);
     this.Controls.Add(this.cmbGameList);
@@ -1203,7 +1204,7 @@ public sealed class MainForm2 : Form {
     this.Controls.Add(this.lblCacheSize);
     this.Controls.Add(this.cmbEepSize);
     this.Controls.Add(this.chkPatchBackup);
-    this.Controls.Add(this.lblUnused);
+    this.Controls.Add(this.lblConnected);
     this.Controls.Add(this.lblStatus);
     this.Controls.Add(this.progressBar);
     this.Controls.Add(this.grpWriting);

@@ -5,24 +5,24 @@
 /// </summary>
 internal sealed class PortInfo
 {
-    public PortInfo(string name, uint nameLength, string path, uint pathLength, int kind, uint size, uint flags, uint tag)
+    public PortInfo(string name, uint startAddress, string deviceName, uint blockSize, int captureBlockSize, uint captureSize, uint imageWidth, uint imageHeight)
     {
         Name = name;
-        NameLength = nameLength;
-        Path = path;
-        PathLength = pathLength;
-        Kind = kind;
-        Size = size;
-        Flags = flags;
-        Tag = tag;
+        StartAddress = startAddress;
+        DeviceName = deviceName;
+        BlockSize = blockSize;
+        CaptureBlockSize = captureBlockSize;
+        CaptureSize = captureSize;
+        ImageWidth = imageWidth;
+        ImageHeight = imageHeight;
     }
 
     public string Name { get; }
-    public uint NameLength { get; }
-    public string Path { get; }
-    public uint PathLength { get; }
-    public int Kind { get; }
-    public uint Size { get; }
-    public uint Flags { get; }
-    public uint Tag { get; }
+    public uint StartAddress { get; }
+    public string DeviceName { get; }
+    public uint BlockSize { get; }
+    public int CaptureBlockSize { get; }
+    public uint CaptureSize { get; }
+    public uint ImageWidth { get; }
+    public uint ImageHeight { get; }
 }

@@ -10,13 +10,13 @@ using System.Xml.Linq;
 internal sealed class XmlSettingsStore
 {
     private int mode;
-    private int retries;
+    private int modeListIndex;
     private int port;
-    private int timeout;
-    private int level;
-    private bool enabled;
-    private bool silent;
-    private string filter;
+    private int writeSizeIndex;
+    private int writeMethod;
+    private bool sendWithHeader;
+    private bool timestamp;
+    private string folder;
 
     public List<string> Items { get; } = new List<string>();
 
@@ -33,13 +33,13 @@ internal sealed class XmlSettingsStore
     {
         XElement root = File.Exists(GetFilePath()) ? XDocument.Load(GetFilePath()).Root : new XElement("Settings");
         mode = (int?)root.Element("Mode") ?? 0;
-        retries = (int?)root.Element("Retries") ?? 0;
+        modeListIndex = (int?)root.Element("Retries") ?? 0;
         port = (int?)root.Element("Port") ?? 0;
-        timeout = (int?)root.Element("Timeout") ?? 0;
-        level = (int?)root.Element("Level") ?? 0;
-        enabled = (bool?)root.Element("Enabled") ?? false;
-        silent = (bool?)root.Element("Silent") ?? false;
-        filter = (string)root.Element("Filter") ?? string.Empty;
+        writeSizeIndex = (int?)root.Element("Timeout") ?? 0;
+        writeMethod = (int?)root.Element("Level") ?? 0;
+        sendWithHeader = (bool?)root.Element("Enabled") ?? false;
+        timestamp = (bool?)root.Element("Silent") ?? false;
+        folder = (string)root.Element("Filter") ?? string.Empty;
         Items.Clear();
         Items.AddRange(root.Elements("Item").Select(item => (string)item));
     }
@@ -48,29 +48,29 @@ internal sealed class XmlSettingsStore
     {
         new XElement("Settings",
             new XElement("Mode", mode),
-            new XElement("Retries", retries),
+            new XElement("Retries", modeListIndex),
             new XElement("Port", port),
-            new XElement("Timeout", timeout),
-            new XElement("Level", level),
-            new XElement("Enabled", enabled),
-            new XElement("Silent", silent),
-            new XElement("Filter", filter),
+            new XElement("Timeout", writeSizeIndex),
+            new XElement("Level", writeMethod),
+            new XElement("Enabled", sendWithHeader),
+            new XElement("Silent", timestamp),
+            new XElement("Filter", folder),
             Items.Select(item => new XElement("Item", item))).Save(GetFilePath());
     }
 
     public int GetMode() { return mode; }
-    public int GetRetries() { return retries; }
-    public void SetRetries(int value) { retries = value; }
+    public int GetModeListIndex() { return modeListIndex; }
+    public void SetModeListIndex(int value) { modeListIndex = value; }
     public int GetPort() { return port; }
     public void SetPort(int value) { port = value; }
-    public int GetTimeout() { return timeout; }
-    public void SetTimeout(int value) { timeout = value; }
-    public int GetLevel() { return level; }
-    public void SetLevel(int value) { level = value; }
-    public bool IsEnabled() { return enabled; }
-    public void SetEnabled(bool value) { enabled = value; }
-    public bool IsSilent() { return silent; }
-    public void SetSilent(bool value) { silent = value; }
-    public string GetFilter() { return filter; }
-    public void SetFilter(string value) { filter = value; }
+    public int GetWriteSizeIndex() { return writeSizeIndex; }
+    public void SetWriteSizeIndex(int value) { writeSizeIndex = value; }
+    public int GetWriteMethod() { return writeMethod; }
+    public void SetWriteMethod(int value) { writeMethod = value; }
+    public bool IsSendWithHeader() { return sendWithHeader; }
+    public void SetSendWithHeader(bool value) { sendWithHeader = value; }
+    public bool IsTimestamp() { return timestamp; }
+    public void SetTimestamp(bool value) { timestamp = value; }
+    public string GetFolder() { return folder; }
+    public void SetFolder(string value) { folder = value; }
 }

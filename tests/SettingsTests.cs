@@ -15,8 +15,8 @@ public sealed class SettingsTests
         store.RestoreDefaults();
         Assert.Equal(0, store.GetMode());
         Assert.Equal(0, store.GetPort());
-        Assert.False(store.IsEnabled());
-        Assert.Equal(string.Empty, store.GetFilter());
+        Assert.False(store.IsSendWithHeader());
+        Assert.Equal(string.Empty, store.GetFolder());
         Assert.Empty(store.Items);
     }
 
@@ -27,13 +27,13 @@ public sealed class SettingsTests
         new XElement("Settings", new XElement("Mode", 4)).Save(FilePath);
         XmlSettingsStore store = new XmlSettingsStore();
         store.RestoreDefaults();
-        store.SetRetries(3);
+        store.SetModeListIndex(3);
         store.SetPort(7);
-        store.SetTimeout(2);
-        store.SetLevel(1);
-        store.SetEnabled(true);
-        store.SetSilent(true);
-        store.SetFilter("out");
+        store.SetWriteSizeIndex(2);
+        store.SetWriteMethod(1);
+        store.SetSendWithHeader(true);
+        store.SetTimestamp(true);
+        store.SetFolder("out");
         store.Items.Add("a.hex");
         store.Items.Add("b.bin");
         store.Save();
@@ -41,13 +41,13 @@ public sealed class SettingsTests
         XmlSettingsStore restored = new XmlSettingsStore();
         restored.RestoreDefaults();
         Assert.Equal(4, restored.GetMode());
-        Assert.Equal(3, restored.GetRetries());
+        Assert.Equal(3, restored.GetModeListIndex());
         Assert.Equal(7, restored.GetPort());
-        Assert.Equal(2, restored.GetTimeout());
-        Assert.Equal(1, restored.GetLevel());
-        Assert.True(restored.IsEnabled());
-        Assert.True(restored.IsSilent());
-        Assert.Equal("out", restored.GetFilter());
+        Assert.Equal(2, restored.GetWriteSizeIndex());
+        Assert.Equal(1, restored.GetWriteMethod());
+        Assert.True(restored.IsSendWithHeader());
+        Assert.True(restored.IsTimestamp());
+        Assert.Equal("out", restored.GetFolder());
         Assert.Equal(new[] { "a.hex", "b.bin" }, restored.Items);
         File.Delete(FilePath);
     }
