@@ -105,7 +105,7 @@ public sealed class MainForm2 : Form {
 
     // ゲームモード名
     for(int i = 0; i < modeList.GetLength(0); i++) {
-      cmbGameList.Items.Add((object)modeList[i].Name);
+      cmbGameList.Items.Add(modeList[i].Name);
     }
 
     // 書き込みサイズのドロップダウンリスト
@@ -295,7 +295,7 @@ public sealed class MainForm2 : Form {
     if(wmsg == WM_DEVICECHANGE) {
 
       // デバイスが追加されたらリストを更新する
-      IntPtr wparam = (IntPtr)m.WParam;
+      IntPtr wparam = m.WParam;
       if(wparam.ToInt32() == DBT_DEVICEARRIVAL) {
         string usbName = DBT2Device(m.LParam);
         if(usbName.Length > 0) {
@@ -349,14 +349,14 @@ public sealed class MainForm2 : Form {
     // Port notifications carry the port name directly. Interface notifications need a SetupDi
     // lookup of the device's registry value to get a name to compare with the list items.
     if(devType == DBT_DEVTYP_PORT) {
-      NativeMethods.BroadcastHeader a = (NativeMethods.BroadcastHeader)Marshal
+      NativeMethods.BroadcastHeader port = (NativeMethods.BroadcastHeader)Marshal
         .PtrToStructure(wLParam, typeof(NativeMethods.BroadcastHeader));
-      stDbcc_name = a.dbcp_name;
+      stDbcc_name = port.dbcp_name;
     } else if(devType == DBT_DEVTYP_DEVICEINTERFACE) {
-      NativeMethods.DeviceInterfaceBroadcast w = (NativeMethods.DeviceInterfaceBroadcast)Marshal
+      NativeMethods.DeviceInterfaceBroadcast broadcast = (NativeMethods.DeviceInterfaceBroadcast)Marshal
         .PtrToStructure(wLParam, typeof(NativeMethods.DeviceInterfaceBroadcast));
       IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
-      IntPtr hDevInfo = NativeMethods.SetupDiGetClassDevs(ref w.dbcc_classguid, 0, IntPtr.Zero,
+      IntPtr hDevInfo = NativeMethods.SetupDiGetClassDevs(ref broadcast.dbcc_classguid, 0, IntPtr.Zero,
         Convert.ToUInt32(NativeMethods.SetupFlags.DIGCF_PRESENT | NativeMethods.SetupFlags.DIGCF_DEVICEINTERFACE));
       // Returns an empty name, which WndProc treats as "not a device of interest" and skips the
       // list refresh.
@@ -364,7 +364,7 @@ public sealed class MainForm2 : Form {
         return stDbcc_name;
       NativeMethods.DeviceInterfaceData DeviceInterfaceData = default(NativeMethods.DeviceInterfaceData);
       DeviceInterfaceData.cbSize = Marshal.SizeOf(DeviceInterfaceData);
-      string DeviceInterface = w.dbcc_name;
+      string DeviceInterface = broadcast.dbcc_name;
       StringBuilder buffer = new StringBuilder();
       buffer.Append(DeviceInterface);
       bool getDevInfoData = NativeMethods.SetupDiOpenDeviceInterface(hDevInfo, buffer, 0, ref DeviceInterfaceData);
@@ -489,7 +489,6 @@ public sealed class MainForm2 : Form {
 
     // 書き込み先のフォルダ選択
     if(chkFileSel.Checked) {
-      updatePath = string.Empty;
       updatePath = txtUpdatePath.Text;
       if(updatePath.Length == 0 || !Directory.Exists(updatePath)) {
         MessageBox.Show(StringDecoder.DecodeString(898559949));
@@ -542,9 +541,9 @@ public sealed class MainForm2 : Form {
         AddPathItem(updatePath);
         if(updateMode == 3) {
           if(chkPatchBackup.Checked) {
-            transfer.StartSendWithHeader(this, cmbDevList.Text, updatePath, modeList[cmbGameList.SelectedIndex].DeviceName, modeList[cmbGameList.SelectedIndex].StartAddress, System.Convert.ToUInt32(cmbEepSize.Text), SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkTimestamp.Checked);
+            transfer.StartSendWithHeader(this, cmbDevList.Text, updatePath, modeList[cmbGameList.SelectedIndex].DeviceName, modeList[cmbGameList.SelectedIndex].StartAddress, Convert.ToUInt32(cmbEepSize.Text), SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkTimestamp.Checked);
           } else {
-            transfer.StartSend(this, cmbDevList.Text, updatePath, System.Convert.ToUInt32(cmbEepSize.Text), SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkTimestamp.Checked);
+            transfer.StartSend(this, cmbDevList.Text, updatePath, Convert.ToUInt32(cmbEepSize.Text), SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkTimestamp.Checked);
           }
         } else {
           transfer.StartSend(this, cmbDevList.Text, updatePath, modeList[cmbGameList.SelectedIndex].BlockSize, SystemHelper.IsMatchingDevice(cmbDevList.Text, false), chkTimestamp.Checked);
@@ -884,7 +883,7 @@ public sealed class MainForm2 : Form {
   //=========================================================
   // ドロップダウンの幅を調整する
   //============================================================
-  private void cmbUpdatePath_DropDown(object sender, System.EventArgs e) {
+  private void cmbUpdatePath_DropDown(object sender, EventArgs e) {
     DropDownAdjustingComboBox combo = (DropDownAdjustingComboBox)sender;
     combo.AdjustDropDownWidth();
   }

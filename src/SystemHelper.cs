@@ -139,11 +139,9 @@ internal static class SystemHelper
     /// </summary>
     private static IntPtr GetRegistryKeyHandle(RegistryKey key)
     {
-        Type type = typeof(RegistryKey);
-        FieldInfo field = type.GetField(StringDecoder.DecodeString(898561716), BindingFlags.Instance | BindingFlags.NonPublic);
+        FieldInfo field = typeof(RegistryKey).GetField(StringDecoder.DecodeString(898561716), BindingFlags.Instance | BindingFlags.NonPublic);
         SafeHandle handle = (SafeHandle)field.GetValue(key);
-        IntPtr hKey = handle.DangerousGetHandle();
-        return hKey;
+        return handle.DangerousGetHandle();
     }
 
     /// <summary>

@@ -84,7 +84,7 @@ static class Program
         }
         else if (mode == 1)
         {
-            if ((args.Length == 0))
+            if (args.Length == 0)
             {
                 if (SingleInstanceGuard.ActivateExistingInstance()) return;
                 Application.EnableVisualStyles();
