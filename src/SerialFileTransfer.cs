@@ -353,8 +353,7 @@ public sealed class SerialFileTransfer
     /// </summary>
     private string BuildHeader(string fileLength)
     {
-        string header = string.Empty;
-        header = Encoding.GetEncoding(StringDecoder.DecodeString(898557700)).GetString(soh, 0, 0x01);
+        string header = Encoding.GetEncoding(StringDecoder.DecodeString(898557700)).GetString(soh, 0, 0x01);
         header += SystemHelper.TakeFirstBytes(deviceName, 11).PadRight(11, ' ');
         header += startAddress.ToString(StringDecoder.DecodeString(898557574));
         header += SystemHelper.TakeFirstBytes(fileLength, 10).PadLeft(10, '0');
