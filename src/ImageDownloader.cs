@@ -107,7 +107,7 @@ internal sealed class ImageDownloader
             bool bFail = false;
             bool bShow = true;
             bool bAbort = false;
-            int percentNum = 0;
+            int nSpinnerStep = 0;
             string strMsg = string.Empty;
             // Waits here until the form reports highlighting, cycling four status texts every 300
             // ms so the user sees activity.
@@ -120,11 +120,11 @@ internal sealed class ImageDownloader
                 }
                 else
                 {
-                    // percentNum stays in 0..3, so the status text rotates upload, receive,
+                    // nSpinnerStep stays in 0..3, so the status text rotates upload, receive,
                     // delete, font.
-                    if ((percentNum += 1) >= 4)
-                        percentNum = 0;
-                    switch (percentNum % 4)
+                    if ((nSpinnerStep += 1) >= 4)
+                        nSpinnerStep = 0;
+                    switch (nSpinnerStep % 4)
                     {
                         case 0:
                             strMsg = Resources2.UPDATE_MSG_STATUS_UPLOAD;

@@ -182,7 +182,7 @@ public sealed class ImageUploader
         fileStream = null;
 
         m_MainForm.SetStatus(Resources2.UPDATE_MSG_STATUS_UPLOAD);
-        int percentNum = 0;
+        int nSpinnerStep = 0;
         string strMsg = string.Empty;
         // Waits only while no port name is set and the form does not report highlighting.
         while (!m_MainForm.IsHighlighted() && m_strPortName == "")
@@ -191,9 +191,9 @@ public sealed class ImageUploader
                 return ret;
             else
             {
-                if ((percentNum += 1) >= 4)
-                    percentNum = 0;
-                switch (percentNum % 4)
+                if ((nSpinnerStep += 1) >= 4)
+                    nSpinnerStep = 0;
+                switch (nSpinnerStep % 4)
                 {
                     case 0:
                         strMsg = Resources2.UPDATE_MSG_STATUS_UPLOAD;
